@@ -1,0 +1,25 @@
+using System;
+
+using Rhino.Geometry;
+
+namespace Ultralight
+{
+    internal class Maths
+    {
+        internal static double SignedVectorAngle(Vector2d from, Vector2d to)
+        {
+            double angle = Math.Acos(from * to / Math.Sqrt(from.SquareLength * to.SquareLength));
+            double perpDot = PerpDot(from, to);
+            if (perpDot == 0.0)
+            {
+                return angle;
+            }
+            return angle * Math.Sign(perpDot);
+        }
+
+        internal static double PerpDot(Vector2d a, Vector2d b)
+        {
+            return a.X * b.Y - a.Y * b.X;
+        }
+    }
+}
