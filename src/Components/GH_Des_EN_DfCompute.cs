@@ -3,7 +3,6 @@ using Grasshopper.Kernel;
 using Grasshopper.Kernel.Data;
 using Grasshopper.Kernel.Parameters;
 using Grasshopper.Kernel.Types;
-using Rhino.Collections;
 using Rhino.DocObjects;
 using Rhino.Geometry;
 using Rhino.Geometry.Collections;
@@ -577,7 +576,7 @@ namespace Ultralight
                     (nuint)sensorArray.Length,
                     rayCount,
                     bounceCount,
-                    SkyType.CIEType1,
+                    SkyType.SKY_TYPE_CIE_1,
                     messageBufferBasePtr,
                     (nuint)errorMessageBuffer.Length);
                 if (computeStatus != UltralightComputeDfStatus.Ok)

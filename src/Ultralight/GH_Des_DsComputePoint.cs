@@ -431,7 +431,7 @@ namespace Ultralight
                             (nuint)triangleCount, // input - stl array length
                             errorMsgPtr, (nuint)errorMsg.Length
                         );
-                        if (createStatus != UltralightBvhCreateStatus.SUCCESS)
+                        if (createStatus != UltralightBvhCreateStatus.Ok)
                         {
                             AddRuntimeMessage(GH_RuntimeMessageLevel.Error, $"Internal error! (See Rhino command line for detailed message)");
                             RhinoApp.WriteLine($"{Encoding.UTF8.GetString(errorMsg)}");
@@ -469,7 +469,7 @@ namespace Ultralight
                                 (float)BuildingNorthRotation,
                                 errorMsgPtr, (nuint)errorMsg.Length
                             );
-                            if (computeStatus != UltralightComputeDsStatus.SUCCESS)
+                            if (computeStatus != UltralightComputeDsStatus.Ok)
                             {
                                 AddRuntimeMessage(GH_RuntimeMessageLevel.Error, $"Internal error! (See Rhino command line for detailed message)");
                                 RhinoApp.WriteLine($"{Encoding.UTF8.GetString(errorMsg)}");
@@ -477,13 +477,13 @@ namespace Ultralight
                             }
 
                             UltralightBvhDestroyStatus destroyStatus = UltralightBindings.ultralight_bvh_destroy(bvh, errorMsgPtr, (nuint)errorMsg.Length);
-                            if (destroyStatus != UltralightBvhDestroyStatus.SUCCESS)
+                            if (destroyStatus != UltralightBvhDestroyStatus.Ok)
                             {
                                 AddRuntimeMessage(GH_RuntimeMessageLevel.Error, $"Internal error! (See Rhino command line for detailed message)");
                                 RhinoApp.WriteLine($"{Encoding.UTF8.GetString(errorMsg)}");
                             }
 
-                            if(computeStatus != UltralightComputeDsStatus.SUCCESS || destroyStatus != UltralightBvhDestroyStatus.SUCCESS)
+                            if(computeStatus != UltralightComputeDsStatus.Ok || destroyStatus != UltralightBvhDestroyStatus.Ok)
                                 return;
                         }
                     }

@@ -12,7 +12,6 @@ using System.Drawing;
 using System.Linq;
 using System.Text;
 using System.Windows.Forms;
-using UltralightCLib;
 using static Rhino.RhinoMath;
 
 namespace Ultralight;
@@ -340,7 +339,7 @@ public class GH_Des_EN_DsCompute : GH_Component
         fixed (byte* pWorkbuffer = workbuffer)
         {
             var bvhCreateStatus = UltralightBindings.ultralight_bvh_create(&bvhHandle, pTriangles, (nuint)triangleCount, pWorkbuffer, (nuint)workbuffer.Length);
-            if (bvhCreateStatus != UltralightBvhCreateStatus.Success)
+            if (bvhCreateStatus != UltralightBvhCreateStatus.Ok)
             {
                 AddRuntimeMessage(GH_RuntimeMessageLevel.Error, $"Internal error! (See Rhino command line for detailed message)");
                 RhinoApp.WriteLine(Encoding.UTF8.GetString(workbuffer));
@@ -367,7 +366,7 @@ public class GH_Des_EN_DsCompute : GH_Component
                 countryConstants.time_zone,
                 (float)northAngleDegrees,
                 pWorkbuffer, (nuint)workbuffer.Length);
-            if (dsComputeStatus != UltralightComputeDsStatus.Success)
+            if (dsComputeStatus != UltralightComputeDsStatus.Ok)
             {
                 AddRuntimeMessage(GH_RuntimeMessageLevel.Error, $"Internal error! (See Rhino command line for detailed message)");
                 RhinoApp.WriteLine(Encoding.UTF8.GetString(workbuffer));
@@ -375,13 +374,13 @@ public class GH_Des_EN_DsCompute : GH_Component
             }
 
             var bvhDestroyStatus = UltralightBindings.ultralight_bvh_destroy(bvhHandle, pWorkbuffer, (nuint)workbuffer.Length);
-            if (bvhDestroyStatus != UltralightBvhDestroyStatus.Success)
+            if (bvhDestroyStatus != UltralightBvhDestroyStatus.Ok)
             {
                 AddRuntimeMessage(GH_RuntimeMessageLevel.Error, $"Internal error! (See Rhino command line for detailed message)");
                 RhinoApp.WriteLine(Encoding.UTF8.GetString(workbuffer));
             }
 
-            if (dsComputeStatus != UltralightComputeDsStatus.Success || bvhDestroyStatus != UltralightBvhDestroyStatus.Success)
+            if (dsComputeStatus != UltralightComputeDsStatus.Ok || bvhDestroyStatus != UltralightBvhDestroyStatus.Ok)
             {
                 return;
             }
@@ -435,7 +434,7 @@ public class GH_Des_EN_DsCompute : GH_Component
                         var ultralightBlendDsSensorsStatus = UltralightBindings.ultralight_blend_ds_sensors(
                             pSensors, (nuint)windowSensors.Length, &windowAggregate, 
                             DsSensorBlendFunction.Max, pWorkbuffer, (nuint)workbuffer.Length);
-                        if (ultralightBlendDsSensorsStatus != UltralightBlendDsSensorsStatus.Success)
+                        if (ultralightBlendDsSensorsStatus != UltralightBlendDsSensorsStatus.Ok)
                         {
                             AddRuntimeMessage(GH_RuntimeMessageLevel.Error, $"Internal error! (See Rhino command line for detailed message)");
                             RhinoApp.WriteLine(Encoding.UTF8.GetString(workbuffer));
@@ -453,7 +452,7 @@ public class GH_Des_EN_DsCompute : GH_Component
                     var ultralightBlendDsSensorsStatus = UltralightBindings.ultralight_blend_ds_sensors(
                         pSensors, (nuint)aptSensors.Length, &apartmentAggregate, 
                         DsSensorBlendFunction.Max, pWorkbuffer, (nuint)workbuffer.Length);
-                    if (ultralightBlendDsSensorsStatus != UltralightBlendDsSensorsStatus.Success)
+                    if (ultralightBlendDsSensorsStatus != UltralightBlendDsSensorsStatus.Ok)
                     {
                         AddRuntimeMessage(GH_RuntimeMessageLevel.Error, $"Internal error! (See Rhino command line for detailed message)");
                         RhinoApp.WriteLine(Encoding.UTF8.GetString(workbuffer));

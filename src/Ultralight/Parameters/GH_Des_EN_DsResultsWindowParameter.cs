@@ -6,7 +6,6 @@ using Grasshopper.Kernel.Parameters;
 using Grasshopper.Kernel.Types;
 using Rhino;
 using Rhino.Display;
-using Rhino.FileIO;
 using Rhino.Geometry;
 
 namespace Ultralight

@@ -62,6 +62,68 @@ namespace Ultralight
             );
         }
 
+        protected override unsafe void SolveInstance(IGH_DataAccess DA)
+        {
+            var sensorResults = new System.Collections.Generic.List<GH_Spec_DsResultsSensor>();
+            if (!DA.GetDataList(IN_PARAM_SENSOR_RESULTS, sensorResults))
+            {
+                this.AddRuntimeMessage(GH_RuntimeMessageLevel.Error, "Failed to collect the Sensor Results.");
+                return;
+            }
+
+            if (sensorResults.Any(s => s == null))
+            {
+                this.AddRuntimeMessage(GH_RuntimeMessageLevel.Error, "Some Sensor results are null.");
+                return;
+            }
+
+            var maskIntervals = new System.Collections.Generic.List<Interval>();
+            DA.GetDataList(IN_PARAM_MASK_HOUR_INTERVALS, maskIntervals);
+
+            // merge the mask intervals into disjoint ones, ordered by their start
+            maskIntervals.Sort(IntervalsCompareLargerFirst);
+            var mergedIntervals = new System.Collections.Generic.List<Interval>();
+            foreach (var interval in maskIntervals)
+            {
+                int last = mergedIntervals.Count - 1;
+                if (last >= 0 && IntervalsIntersect(mergedIntervals[last], interval))
+                {
+                    mergedIntervals[last] = new Interval(mergedIntervals[last].Min, Math.Max(mergedIntervals[last].Max, interval.Max));
+                    continue;
+                }
+                mergedIntervals.Add(new Interval(interval.Min, interval.Max));
+            }
+
+            var maskedResults = new System.Collections.Generic.List<GH_Spec_DsResultsSensor>();
+            var errorBuffer = new byte[8192];
+            foreach (var sensorResult in sensorResults)
+            {
+                DsSensor sensor = sensorResult.Sensor;
+                for (int slot = 0; slot < DsSensor.SLOT_COUNT; slot++)
+                {
+                    double slotHours = DsSensor.SLOT_MILLIS / 3600000.0;
+                    double keptHours = mergedIntervals.Sum(interval => GH_Spec_DsSensorSample.SlotHoursInside(slot, interval));
+                    sensor.sunlight[slot] = (byte)Math.Round(sensor.sunlight[slot] * keptHours / slotHours);
+                }
+
+                // blending the single sensor recomputes its hours and satisfaction level from the kept sunlight
+                var maskedSensor = default(DsSensor);
+                fixed (byte* errorBufferPtr = errorBuffer)
+                {
+                    if ((uint)UltralightBindings.ultralight_blend_ds_sensors(&sensor, 1, &maskedSensor, DsSensorBlendFunction.Max, errorBufferPtr, (nuint)errorBuffer.Length) != 0)
+                    {
+                        this.AddRuntimeMessage(GH_RuntimeMessageLevel.Error, "Internal error! (See Rhino command line for detailed message)");
+                        Rhino.RhinoApp.WriteLine(System.Text.Encoding.UTF8.GetString(errorBuffer));
+                        return;
+                    }
+                }
+
+                maskedResults.Add(new GH_Spec_DsResultsSensor(maskedSensor, sensorResult.Latitude, sensorResult.Longitude, sensorResult.TimeZone, sensorResult.Day, sensorResult.Month, sensorResult.Year, sensorResult.NorthAngle));
+            }
+
+            DA.SetDataList(OUT_PARAM_SENSOR_RESULTS, maskedResults);
+        }
+
         private static bool IntervalsIntersect(Interval a, Interval b)
         {
             return (a.Min >= b.Min && a.Min <= b.Max) || (a.Min <= b.Min && a.Max >= b.Min);

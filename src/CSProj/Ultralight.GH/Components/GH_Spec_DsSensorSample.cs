@@ -53,5 +53,41 @@ namespace Ultralight
                 description: "Duration of Direct Sunlight measured in the specified Hours Interval.",
                 access: GH_ParamAccess.item);
         }
+
+        protected override unsafe void SolveInstance(IGH_DataAccess DA)
+        {
+            GH_Spec_DsResultsSensor sensorResult = null;
+            if (!DA.GetData(IN_PARAM_SENSOR_RESULTS, ref sensorResult) || sensorResult == null)
+            {
+                this.AddRuntimeMessage(GH_RuntimeMessageLevel.Error, "Failed to collect the Sensor Result.");
+                return;
+            }
+
+            Interval hoursInterval = default(Interval);
+            if (!DA.GetData(IN_HOURS_INTERVAL, ref hoursInterval))
+            {
+                this.AddRuntimeMessage(GH_RuntimeMessageLevel.Error, "Failed to collect the Hours Interval.");
+                return;
+            }
+
+            DsSensor sensor = sensorResult.Sensor;
+            double sunlightHours = 0.0;
+            for (int slot = 0; slot < DsSensor.SLOT_COUNT; slot++)
+            {
+                sunlightHours += sensor.sunlight[slot] / 255.0 * SlotHoursInside(slot, hoursInterval);
+            }
+
+            DA.SetData(OUT_PARAM_SUNLIGHT_HOURS, sunlightHours);
+        }
+
+        /// <summary>
+        /// Hours of the sensor's time slot that fall inside the interval of hours of day.
+        /// </summary>
+        internal static double SlotHoursInside(int slot, Interval hours)
+        {
+            double slotHours = DsSensor.SLOT_MILLIS / 3600000.0;
+            double start = slot * slotHours;
+            return Math.Max(0.0, Math.Min(start + slotHours, hours.Max) - Math.Max(start, hours.Min));
+        }
     }
 }

@@ -188,7 +188,7 @@ namespace Ultralight
                 {
                     fixed (Vec2* pGridHandles = gridHandles)
                     {
-                        if (UltralightBindings.ultralight_df_grid_move_data(gridHandle, pGridHandles, gridHandleCount, pErrStr, (UIntPtr)errStr.Length) != UltralightStatus.Ok)
+                        if (UltralightBindings.ultralight_df_grid_move_data(gridHandle, pGridHandles, gridHandleCount, pErrStr, (UIntPtr)errStr.Length) != UltralightDfGridMoveDataStatus.Ok)
                         {
                             AddRuntimeMessage(GH_RuntimeMessageLevel.Error, "Internal error! (See Rhino command line for detailed message)");
                             Rhino.RhinoApp.WriteLine(System.Text.Encoding.UTF8.GetString(errStr));
@@ -201,7 +201,7 @@ namespace Ultralight
                 #endregion
 
                 #region Clean up the grid pointer
-                if (UltralightBindings.ultralight_df_grid_destroy(gridHandle, pErrStr, (UIntPtr)errStr.Length) != UltralightStatus.Ok)
+                if (UltralightBindings.ultralight_df_grid_destroy(gridHandle, pErrStr, (UIntPtr)errStr.Length) != UltralightDfGridDestroyStatus.Ok)
                 {
                     AddRuntimeMessage(GH_RuntimeMessageLevel.Error, "Internal error! (See Rhino command line for detailed message)");
                     Rhino.RhinoApp.WriteLine(System.Text.Encoding.UTF8.GetString(errStr));

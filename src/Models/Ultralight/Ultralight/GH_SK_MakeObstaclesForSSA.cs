@@ -652,5 +652,16 @@ namespace Ultralight
             DA.SetDataTree(PARAM_OUT_EQUIVALENT_OBSTACLES, equivalentObstacles);
             DA.SetDataTree(PARAM_OUT_OBSTACLES, obstacles);
         }
+
+        /// <summary>
+        /// The part of the horizon a lot takes, seen from the sensor: its two extreme points and their angles.
+        /// </summary>
+        private struct LotInterval
+        {
+            public Point3d Start;
+            public Point3d End;
+            public double StartAngle;
+            public double EndAngle;
+        }
     }
 }

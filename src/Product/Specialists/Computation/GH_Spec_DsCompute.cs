@@ -395,7 +395,7 @@ namespace Ultralight
 							{
 								fixed (byte* errorBufferUnsafe = errorBuffer)
 								{
-									int call_result = Ultralight.UltralightBindings.ultralight_compute_ds(
+									int call_result = (int)Ultralight.UltralightBindings.ultralight_compute_ds(
 										scene.Handle,
 										materialsUnsafe, (nuint)scene.Materials.Length,
 										sensorsUnsafe, (nuint)sensors.Length,
@@ -487,7 +487,7 @@ namespace Ultralight
 						{
 							fixed (byte* errorBufferUnsafe = errorBuffer)
 							{
-								int call_result = Ultralight.UltralightBindings.ultralight_compute_ds(
+								int call_result = (int)Ultralight.UltralightBindings.ultralight_compute_ds(
 									scene.Handle,
 									materialsUnsafe, (nuint)scene.Materials.Length,
 									sensorsUnsafe, (nuint)sensors.Length,
