@@ -178,7 +178,7 @@ namespace Ultralight
                 double projectedLen = Math.Sqrt(projVector.X * projVector.X + projVector.Y * projVector.Y);
                 projVector /= projectedLen;
 
-                bool isValid = projectedLen <= minElevAngleCos;
+                bool isValid = solarVector.Z > 0.0 && projectedLen <= minElevAngleCos;
 
                 vectorIsValid[i] = isValid;
                 projVectors[i] = projVector;

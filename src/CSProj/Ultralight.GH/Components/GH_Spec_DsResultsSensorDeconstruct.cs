@@ -149,7 +149,7 @@ namespace Ultralight
             var normal = new Vector3d(sensorResult.Sensor.normal_planar.x, sensorResult.Sensor.normal_planar.y, 0.0f);
             var hours = sensorResult.Sensor.millis / 1000.0 / 60.0 / 60.0;
 
-            var northVector = new Vector3d(Math.Sin(sensorResult.NorthAngle), Math.Cos(sensorResult.NorthAngle), 0.0f);
+            var northVector = new Vector3d(-Math.Sin(sensorResult.NorthAngle), Math.Cos(sensorResult.NorthAngle), 0.0f);
 
 
             DA.SetData(OUT_PARAM_POSITION, new GH_Point(sensorPosition));
