@@ -7,6 +7,9 @@ using Grasshopper.Kernel.Data;
 using Grasshopper.Kernel.Types;
 using Rhino.Geometry;
 
+// The host's state (the active document, the canvas, the licence session) is shared: one test at a time.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Ultralight.Tests
 {
     static class Host

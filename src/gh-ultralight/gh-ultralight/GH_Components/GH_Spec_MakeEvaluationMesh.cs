@@ -308,7 +308,7 @@ namespace Ultralight
                                         // One point is inside and one is outside
                                         if (p0inRay != p1inRay ||
                                             p0outRay != p1outRay ||
-                                            (p0inRay && p0outRay))
+                                            (!p0inRay && !p0outRay))
                                         {
                                             // This face's normal can see at least part of this lot's horizon
                                             faceSkyVisibility = true;
