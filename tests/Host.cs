@@ -25,7 +25,12 @@ namespace Ultralight.Tests
             return doc;
         }
 
-        public static void Set(this GH_Component component, int input, params object[] items) => component.SetBranch(input, new GH_Path(0), items);
+        // Persistent data, which the input keeps when the solution expires.
+        public static void Set(this GH_Component component, int input, params object[] items)
+        {
+            var param = component.Params.Input[input];
+            param.GetType().GetMethod("SetPersistentData").Invoke(param, new object[] { items });
+        }
 
         public static void SetBranch(this GH_Component component, int input, GH_Path path, params object[] items)
         {

@@ -11,6 +11,8 @@ namespace Ultralight
 {
     public class GH_Spec_DsResultsSensor : IGH_Goo, GH_IO.GH_ISerializable, IGH_BakeAwareObject
     {
+        private const int SERIALIZED_DATA_VERSION = 0;
+
         public GH_Spec_DsResultsSensor()
         {
             this.Sensor = default(DsSensor);
@@ -123,11 +125,19 @@ namespace Ultralight
         }
         public bool Write(GH_IO.Serialization.GH_IWriter writer)
         {
-            return false;
+            DsResultsSerialization.WriteConditions(writer, SERIALIZED_DATA_VERSION, this.Latitude, this.Longitude, this.TimeZone, this.Day, this.Month, this.Year, this.NorthAngle);
+            DsResultsSerialization.WriteSensor(writer, 0, this.Sensor);
+            return true;
         }
         public bool Read(GH_IO.Serialization.GH_IReader reader)
         {
-            return false;
+            if (!DsResultsSerialization.TryReadConditions(reader, SERIALIZED_DATA_VERSION, out this.Latitude, out this.Longitude, out this.TimeZone, out this.Day, out this.Month, out this.Year, out this.NorthAngle) ||
+                !DsResultsSerialization.TryReadSensor(reader, 0, out this.Sensor))
+            {
+                return false;
+            }
+            this.PreviewMeshes = DsSensorPreview.MakePreviewMesh(this.Sensor, this.Latitude, this.Longitude, this.TimeZone, this.Day, this.Month, this.Year, this.NorthAngle);
+            return true;
         }
         public BoundingBox ClippingBox
         {
@@ -158,13 +168,13 @@ namespace Ultralight
             obj_ids.Add(doc.Objects.AddMesh(PreviewMeshes.Lit, attr));
         }
         public DSPreviewMeshes PreviewMeshes;
-        internal readonly DsSensor Sensor;
-        internal readonly float Latitude;
-        internal readonly float Longitude;
-        internal readonly int TimeZone;
-        internal readonly ushort Day;
-        internal readonly ushort Month;
-        internal readonly ushort Year;
-        internal readonly float NorthAngle;
+        internal DsSensor Sensor;
+        internal float Latitude;
+        internal float Longitude;
+        internal int TimeZone;
+        internal ushort Day;
+        internal ushort Month;
+        internal ushort Year;
+        internal float NorthAngle;
     }
 }
