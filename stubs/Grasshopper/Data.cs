@@ -140,8 +140,6 @@ namespace Grasshopper
         readonly GH_PathList<T> _data = new GH_PathList<T>();
 
         public IList<GH_Path> Paths => _data.Paths;
-        public int BranchCount => _data.Paths.Count;
-        public List<T> Branch(int index) => _data.Branches[index];
         public IList get_Branch(int index) => _data.Branches[index];
 
         public List<T> EnsurePath(GH_Path path) => _data.EnsurePath(path);

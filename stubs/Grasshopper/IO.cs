@@ -16,7 +16,6 @@ namespace GH_IO.Serialization
 {
     public interface GH_IWriter
     {
-        void SetBoolean(string itemName, bool itemValue);
         void SetInt32(string itemName, int itemValue);
         void SetInt32(string itemName, int itemIndex, int itemValue);
         void SetInt64(string itemName, long itemValue);
@@ -31,7 +30,6 @@ namespace GH_IO.Serialization
     public interface GH_IReader
     {
         bool ItemExists(string itemName);
-        bool TryGetBoolean(string itemName, ref bool value);
         bool TryGetInt32(string itemName, ref int value);
         bool TryGetInt32(string itemName, int itemIndex, ref int value);
         bool TryGetInt64(string itemName, ref long value);
@@ -66,7 +64,6 @@ namespace GH_IO.Serialization
             return true;
         }
 
-        public void SetBoolean(string itemName, bool itemValue) => Set(itemName, NoIndex, itemValue);
         public void SetInt32(string itemName, int itemValue) => Set(itemName, NoIndex, itemValue);
         public void SetInt32(string itemName, int itemIndex, int itemValue) => Set(itemName, itemIndex, itemValue);
         public void SetInt64(string itemName, long itemValue) => Set(itemName, NoIndex, itemValue);
@@ -78,7 +75,6 @@ namespace GH_IO.Serialization
         public void SetDrawingColor(string itemName, Color itemValue) => Set(itemName, NoIndex, itemValue);
 
         public bool ItemExists(string itemName) => _items.ContainsKey((itemName.ToLowerInvariant(), NoIndex));
-        public bool TryGetBoolean(string itemName, ref bool value) => TryGet(itemName, NoIndex, ref value);
         public bool TryGetInt32(string itemName, ref int value) => TryGet(itemName, NoIndex, ref value);
         public bool TryGetInt32(string itemName, int itemIndex, ref int value) => TryGet(itemName, itemIndex, ref value);
         public bool TryGetInt64(string itemName, ref long value) => TryGet(itemName, NoIndex, ref value);

@@ -570,14 +570,13 @@ namespace Grasshopper.Kernel.Attributes
         }
 
         public GH_Component Owner { get; }
-        public PointF Pivot { get; set; }
         public RectangleF Bounds { get; set; }
 
         // A box tall enough for the params.
         protected virtual void Layout()
         {
             int rows = Math.Max(1, Math.Max(Owner.Params.Input.Count, Owner.Params.Output.Count));
-            Bounds = new RectangleF(Pivot.X, Pivot.Y, 120, 20 * rows);
+            Bounds = new RectangleF(0, 0, 120, 20 * rows);
         }
 
         protected virtual void Render(GUI.Canvas.GH_Canvas canvas, Graphics graphics, GUI.Canvas.GH_CanvasChannel channel)

@@ -380,7 +380,6 @@ namespace Rhino.Geometry.Collections
 
         public int Count => _mesh.FaceData.Count;
         public int TriangleCount => _mesh.FaceData.Count(f => f.IsTriangle);
-        public int QuadCount => _mesh.FaceData.Count(f => f.IsQuad);
 
         public MeshFace this[int index] => _mesh.FaceData[index];
 

@@ -23,8 +23,6 @@ namespace Rhino.Geometry
             ZAxis = z;
         }
 
-        public static Plane WorldXY => new Plane(Point3d.Origin, Vector3d.ZAxis);
-
         public Point3d Origin { get; set; }
         public Vector3d XAxis { get; set; }
         public Vector3d YAxis { get; set; }
@@ -128,8 +126,6 @@ namespace Rhino.Geometry
         public Plane Plane { get; private set; }
         public Interval X { get; private set; }
         public Interval Y { get; private set; }
-        public double Width => X.Length;
-        public double Height => Y.Length;
         public Point3d Center => Plane.PointAt((X.T0 + X.T1) / 2, (Y.T0 + Y.T1) / 2);
 
         // Corners counter-clockwise from (X.T0, Y.T0).

@@ -224,7 +224,6 @@ namespace Rhino.Geometry
         public double T1 { get; set; }
         public double Min => Math.Min(T0, T1);
         public double Max => Math.Max(T0, T1);
-        public double Length => T1 - T0;
         public bool IsDecreasing => T0 > T1;
 
         public override string ToString() => $"{T0} To {T1}";
