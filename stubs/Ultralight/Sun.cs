@@ -37,7 +37,7 @@ namespace Ultralight
 
     static class Countries
     {
-        // Capitals (degrees) and standard time zones, by Country. The other constants are estimates
+        // Capitals' published positions (degrees, WGS 84) and standard time zones, by Country. The other constants are estimates
         // made here, not EN 17037's tables: the median external diffuse illuminance falls with
         // latitude as 30000 - 300 * latitude lx, the minimum sun elevation is a third of the
         // equinox noon elevation kept within 5 to 18 degrees, and the maximum window azimuth is

@@ -32,6 +32,16 @@ namespace Ultralight
                 return table.TryGetValue(handle, out value);
         }
 
+        static bool Remove<T>(Dictionary<ulong, T> table, ulong handle, byte* error, nuint errorLength)
+        {
+            lock (table)
+            {
+                if (table.Remove(handle))
+                    return true;
+            }
+            return Fail(error, errorLength, "Unknown handle.");
+        }
+
         static bool Fail(byte* error, nuint errorLength, string message)
         {
             if (error == null || errorLength == 0)
@@ -76,13 +86,7 @@ namespace Ultralight
 
         public static UltralightBvhDestroyStatus ultralight_bvh_destroy(UltralightBvhHandle bvh, byte* error, nuint errorLength)
         {
-            lock (Scenes)
-            {
-                if (Scenes.Remove(bvh.id))
-                    return UltralightBvhDestroyStatus.Ok;
-            }
-            Fail(error, errorLength, "Unknown BVH handle.");
-            return UltralightBvhDestroyStatus.Err;
+            return Remove(Scenes, bvh.id, error, errorLength) ? UltralightBvhDestroyStatus.Ok : UltralightBvhDestroyStatus.Err;
         }
 
         static SatisfactionLevel Level(uint millis) =>
@@ -310,13 +314,7 @@ namespace Ultralight
 
         public static UltralightDfGridDestroyStatus ultralight_df_grid_destroy(UltralightDfGridHandle grid, byte* error, nuint errorLength)
         {
-            lock (Grids)
-            {
-                if (Grids.Remove(grid.id))
-                    return UltralightDfGridDestroyStatus.Ok;
-            }
-            Fail(error, errorLength, "Unknown grid handle.");
-            return UltralightDfGridDestroyStatus.Err;
+            return Remove(Grids, grid.id, error, errorLength) ? UltralightDfGridDestroyStatus.Ok : UltralightDfGridDestroyStatus.Err;
         }
 
         public static UltralightEvaluateRoomStatus ultralight_evaluate_df_room(float* values, nuint valueCount, float df100, float df300, float df500, float df750, SatisfactionLevel* level, byte* error, nuint errorLength)
