@@ -11,8 +11,6 @@ namespace Ultralight.Tests
 {
     public class DirectSunlightTests
     {
-        const double Berlin = 52.52 * Math.PI / 180, BerlinLongitude = 13.405 * Math.PI / 180;
-
         // A DS Room Sensors component for the windows and a DS Apartment Sensors component over it.
         static (GH_Des_EN_DsSensorsRoomConstruct Room, GH_Des_EN_DsSensorsApartmentConstruct Apartment) Apartment(Point3d[] positions, Vector3d[] normals)
         {

@@ -96,12 +96,12 @@ namespace Ultralight
 
             var maskedResults = new System.Collections.Generic.List<GH_Spec_DsResultsSensor>();
             var errorBuffer = new byte[8192];
+            double slotHours = DsSensor.SLOT_MILLIS / 3600000.0;
             foreach (var sensorResult in sensorResults)
             {
                 DsSensor sensor = sensorResult.Sensor;
                 for (int slot = 0; slot < DsSensor.SLOT_COUNT; slot++)
                 {
-                    double slotHours = DsSensor.SLOT_MILLIS / 3600000.0;
                     double keptHours = mergedIntervals.Sum(interval => GH_Spec_DsSensorSample.SlotHoursInside(slot, interval));
                     sensor.sunlight[slot] = (byte)Math.Round(sensor.sunlight[slot] * keptHours / slotHours);
                 }
