@@ -158,6 +158,8 @@ namespace Ultralight.Tests
             Assert.Equal(Math.PI / 4, Vector3d.VectorAngle(edge, new Vector3d(1, 0, 0)), 3);
 
             var sparse = GridSensors(new Curve[] { Host.Rectangle(0, 0, 6, 4) });
+            // A zero orientation leaves the grid as it is.
+            Assert.Equal(sparse, GridSensors(new Curve[] { Host.Rectangle(0, 0, 6, 4) }, orientation: Vector3d.Zero));
             var dense = GridSensors(new Curve[] { Host.Rectangle(0, 0, 6, 4) }, distance: 1.0, density: 2.0);
             Assert.True(dense.Count > sparse.Count);
             Assert.All(dense, p => Assert.True(p.X >= 1 && p.X <= 5 && p.Y >= 1 && p.Y <= 3));

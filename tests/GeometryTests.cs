@@ -205,6 +205,15 @@ namespace Ultralight.Tests
             Assert.Equal(24, lots.Out<GH_Mesh>(0).Single().Value.Faces.Count);
             Assert.DoesNotContain(lots.Out<GH_Vector>(3), n => n.Value.Y > 0.5);
 
+            // Two face sizes for one branch of geometry: a mesh for each, in the geometry's branch.
+            var sizes = new GH_Spec_MakeEvaluationMesh();
+            sizes.Set(0, box);
+            sizes.Set(1, 1.0, 0.5);
+            sizes.Set(2, 1.0);
+            Host.Solve(sizes);
+            Assert.Empty(sizes.Errors());
+            Assert.Equal(new[] { 36, 144 }, sizes.Out<GH_Mesh>(0).Select(m => m.Value.Faces.Count));
+
             var wrong = new GH_Spec_MakeEvaluationMesh();
             wrong.Set(0, box);
             Host.Solve(wrong);

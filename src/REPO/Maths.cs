@@ -8,7 +8,8 @@ namespace Ultralight
     {
         internal static double SignedVectorAngle(Vector2d from, Vector2d to)
         {
-            double angle = Math.Acos(from * to / Math.Sqrt(from.SquareLength * to.SquareLength));
+            double cosine = from * to / Math.Sqrt(from.SquareLength * to.SquareLength);
+            double angle = double.IsNaN(cosine) ? 0.0 : Math.Acos(Math.Max(-1.0, Math.Min(1.0, cosine)));
             double perpDot = PerpDot(from, to);
             if (perpDot == 0.0)
             {

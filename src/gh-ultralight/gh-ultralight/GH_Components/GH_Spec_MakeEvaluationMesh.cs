@@ -154,7 +154,8 @@ namespace Ultralight
             DataTree<GH_Mesh> remainingMeshes = new();
             DataTree<GH_Point> sensors = new();
             DataTree<GH_Vector> normals = new();
-            GH_Path rootPath = Params.Input[PARAM_IN_GEOMETRY].VolatileData.Paths[RunCount - 1];
+            IList<GH_Path> geometryPaths = Params.Input[PARAM_IN_GEOMETRY].VolatileData.Paths;
+            GH_Path rootPath = geometryPaths[Math.Min(RunCount, geometryPaths.Count) - 1];
 
             List<Task<EvaluationData>> tasks = [];
             for (int index = 0; index < inputGeometryList.Count; index++)
