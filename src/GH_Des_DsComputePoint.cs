@@ -114,7 +114,7 @@ namespace Ultralight
                 "Index of the country where the evaluated project is located [0 to 32].\n"+
                 "Use right click to select from list.\n\n" +
                 countryHelpText, 
-                GH_ParamAccess.item, 26
+                GH_ParamAccess.item, (int)Country.Germany
             );
             Param_Integer countryParam = pManager[IN_PARAM_COUNTRY_INDEX] as Param_Integer;
             for (var i = 0; i < CountryNames.Length; i++)
@@ -201,21 +201,21 @@ namespace Ultralight
 
             // Obstacle shapes
             var obstacleGoos = new List<IGH_GeometricGoo>();
-            DA.GetDataList(0, obstacleGoos);
+            DA.GetDataList(IN_PARAM_OBSTACLE_GEOMETRY, obstacleGoos);
 
             // Direction of north
             var CompassNorth = new Vector3d();
-            if (!DA.GetData(2, ref CompassNorth))
+            if (!DA.GetData(IN_PARAM_NORTH_VECTOR, ref CompassNorth))
             {
                 AddRuntimeMessage(GH_RuntimeMessageLevel.Warning, $"Failed to collect North vector.");
                 return;
             }
-            if (Math.Abs(CompassNorth.Z) > 1.1920929e-7f)
+            if (Math.Abs(CompassNorth.Z) > Config.Epsilon)
             {
                 AddRuntimeMessage(GH_RuntimeMessageLevel.Error, $"North vector must be horizontal.");
                 return;
             }
-            if (!CompassNorth.IsValid || ( Math.Abs(CompassNorth.X) < 1.1920929e-7f && Math.Abs(CompassNorth.Y) < 1.1920929e-7f ) )
+            if (!CompassNorth.IsValid || ( Math.Abs(CompassNorth.X) < Config.Epsilon && Math.Abs(CompassNorth.Y) < Config.Epsilon ) )
             {
                 
                 AddRuntimeMessage(GH_RuntimeMessageLevel.Error, $"North vector is zero or invalid.");

@@ -90,7 +90,7 @@ namespace Ultralight
                 countryListing += $"{i.ToString()} = {CountryNames[i]}\n";
             }
             countryListing = countryListing.TrimEnd('\n');
-            pManager.AddIntegerParameter("Country Index", "Country", $"Index of the country where the evaluated project is located [0 to 32].\nUse right click to select from list.\n\n{countryListing}", GH_ParamAccess.item, 26);
+            pManager.AddIntegerParameter("Country Index", "Country", $"Index of the country where the evaluated project is located [0 to 32].\nUse right click to select from list.\n\n{countryListing}", GH_ParamAccess.item, (int)Country.Germany);
             Param_Integer countryIndexParam = pManager[IN_PARAM_COUNTRY_INDEX] as Param_Integer;
             for (int i = 0; i < CountryNames.Length; i++)
             {
@@ -201,13 +201,13 @@ namespace Ultralight
                         return;
                     }
                     Vector3d testPlanar = goo.Value;
-                    if (Math.Abs(testPlanar.Z) > 1.1920929e-07)
+                    if (Math.Abs(testPlanar.Z) > Config.Epsilon)
                     {
                         AddRuntimeMessage(GH_RuntimeMessageLevel.Error, "Orientations must be planar.");
                         return;
                     }
                     testPlanar = goo.Value;
-                    if (Math.Abs(testPlanar.X) < 1.1920929e-07 && Math.Abs(testPlanar.Y) < 1.1920929e-07)
+                    if (Math.Abs(testPlanar.X) < Config.Epsilon && Math.Abs(testPlanar.Y) < Config.Epsilon)
                     {
                         AddRuntimeMessage(GH_RuntimeMessageLevel.Error, "Orientations projected onto the XY plane must be non-zero.");
                         return;
@@ -279,7 +279,7 @@ namespace Ultralight
 
                 // All branch's Boundary polylines must be on the same horizontal plane - sensor level is defined by a constant.
                 double heightDiff = roomPolyline.BoundingBox.Max.Z - roomPolyline.BoundingBox.Min.Z;
-                if (heightDiff > 0.001)
+                if (heightDiff > Config.PlanarityThreshold)
                 {
                     AddRuntimeMessage(GH_RuntimeMessageLevel.Error, "The Boundary Polylines are not on a common horizontal plane.");
                     return;

@@ -441,7 +441,7 @@ public class GH_Des_EN_DsCompute : GH_Component
                             return;
                         }
                     }
-                    aptRoomResults[k] = windowAggregate.millis / 3600e3;
+                    aptRoomResults[k] = windowAggregate.millis / (double)MILLIS_PER_HOUR;
                     aptRoomStatuses[k] = windowAggregate.satisfaction_level;
                 }
 
@@ -459,7 +459,7 @@ public class GH_Des_EN_DsCompute : GH_Component
                         return;
                     }
                 }
-                double apartmentResult = apartmentAggregate.millis / 3600e3;
+                double apartmentResult = apartmentAggregate.millis / (double)MILLIS_PER_HOUR;
 
                 var apartmentStatus = aptRoomStatuses.Max();
 

@@ -220,7 +220,7 @@ namespace Ultralight
 
         public void DrawViewportWires(GH_PreviewWireArgs args)
         {
-            args.Pipeline.DrawPoint(_apartmentPosition, (PointStyle)12, 6, Config.ColorBySatisfactionLevel[(byte)_apartmentSatisfactionLevel]);
+            args.Pipeline.DrawPoint(_apartmentPosition, PointStyle.X, 6, Config.ColorBySatisfactionLevel[(byte)_apartmentSatisfactionLevel]);
             int hours = (int)Math.Floor(_apartmentHours);
             int minutes = (int)Math.Floor((_apartmentHours - hours) * 60);
             args.Pipeline.Draw2dText($"{hours}h {minutes:D2}m", args.Color, _apartmentPosition + new Vector3d(0, 0, 0.1), true, 24);

@@ -199,7 +199,7 @@ namespace Ultralight
 
         public void DrawViewportWires(GH_PreviewWireArgs args)
         {
-            args.Pipeline.DrawPoint(_roomPosition, (PointStyle)12, 6, Config.ColorBySatisfactionLevel[(byte)_roomSatisfactionLevel]);
+            args.Pipeline.DrawPoint(_roomPosition, PointStyle.X, 6, Config.ColorBySatisfactionLevel[(byte)_roomSatisfactionLevel]);
             int hours = (int)Math.Floor(_roomHours);
             int minutes = (int)Math.Floor((_roomHours - hours) * 60);
             args.Pipeline.Draw2dText($"{hours}h {minutes:D2}m", args.Color, _roomPosition + new Vector3d(0, 0, 0.1), true, 24);

@@ -216,7 +216,7 @@ namespace Ultralight
             windowPosition.X = _windowSensor.position.x;
             windowPosition.Y = _windowSensor.position.y;
             windowPosition.Z = _windowSensor.position.z;
-            args.Pipeline.DrawPoint(windowPosition, (PointStyle)12, 6, Config.ColorBySatisfactionLevel[(byte)_windowSensor.satisfaction_level]);
+            args.Pipeline.DrawPoint(windowPosition, PointStyle.X, 6, Config.ColorBySatisfactionLevel[(byte)_windowSensor.satisfaction_level]);
             double hoursExact = _windowSensor.millis / 1000.0 / 60.0 / 60.0;
             int hours = (int)Math.Floor(hoursExact);
             int minutes = (int)Math.Floor(60.0 * (hoursExact - hours));

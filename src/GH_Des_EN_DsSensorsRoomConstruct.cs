@@ -90,12 +90,12 @@ namespace Ultralight
 				AddRuntimeMessage(GH_RuntimeMessageLevel.Error, "Some Window sensor Normals are null.");
 				return;
 			}
-			if(vectors.Any(n => Math.Abs(n.Value.Z) > 1.1920929e-07))
+			if(vectors.Any(n => Math.Abs(n.Value.Z) > Config.Epsilon))
 			{
 				AddRuntimeMessage(GH_RuntimeMessageLevel.Error, "Window sensor Normals must be horizontal.");
 				return;
 			}
-			if(vectors.Any(n => Math.Abs(n.Value.X) < 1.1920929e-07 && Math.Abs(n.Value.Y) < 1.1920929e-07))
+			if(vectors.Any(n => Math.Abs(n.Value.X) < Config.Epsilon && Math.Abs(n.Value.Y) < Config.Epsilon))
 			{
 				AddRuntimeMessage(GH_RuntimeMessageLevel.Error, "Window sensor Normals must not be zero when projected on the horizontal plane.");
 				return;

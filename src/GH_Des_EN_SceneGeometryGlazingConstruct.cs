@@ -103,7 +103,7 @@ namespace Ultralight
 			{
 				Vector3f vecAB = mesh.Vertices[triFace.B] - mesh.Vertices[triFace.A];
 				Vector3f vecAC = mesh.Vertices[triFace.C] - mesh.Vertices[triFace.A];
-				if(Math.Abs(Vector3d.CrossProduct(vecAB, vecAC).Z) > 1.1920929e-07)
+				if(Math.Abs(Vector3d.CrossProduct(vecAB, vecAC).Z) > Config.Epsilon)
 				{
 					AddRuntimeMessage(GH_RuntimeMessageLevel.Warning, "Window glazing should be vertical.");
 					break;

@@ -48,7 +48,7 @@ namespace Ultralight
 
             pManager.AddCurveParameter("My Lots", "ML", "Lots of the building.", GH_ParamAccess.list);
             pManager.AddGeometryParameter("My Geometry", "MG", "Geometry of the building.", GH_ParamAccess.list);
-            pManager[4].Optional = true;
+            pManager[PARAM_IN_MY_GEOMETRY].Optional = true;
 
             pManager.AddNumberParameter("Ground Elevation", "GE", "Vertical distance of the actual ground from the world zero Z coordinate.", GH_ParamAccess.item, 0.0);
         }
@@ -110,7 +110,7 @@ namespace Ultralight
             }
 
             var min_sensor_position = gh_sensorPositions.Min(p => p.Value.Z);
-            if (min_sensor_position - groundElevation < 1.1920929e-07)
+            if (min_sensor_position - groundElevation < Config.Epsilon)
             {
                 AddRuntimeMessage(GH_RuntimeMessageLevel.Error, "Sensor is too close to the ground or under ground.");
 
@@ -218,7 +218,7 @@ namespace Ultralight
 
             var myBoundingBox = myMesh.GetBoundingBox(true);
 
-            if (Math.Abs(myBoundingBox.Min.Z - groundElevation) > 1.1920929e-07)
+            if (Math.Abs(myBoundingBox.Min.Z - groundElevation) > Config.Epsilon)
             {
                 AddRuntimeMessage(GH_RuntimeMessageLevel.Blank, "Proposed building is not on the ground.");
             }

@@ -144,7 +144,7 @@ namespace Ultralight
                 return;
             }
 
-            if (sensorNormals.Any(sn => !sn.Value.IsZero && sn.Value.IsTiny(1.1920929e-07)))
+            if (sensorNormals.Any(sn => !sn.Value.IsZero && sn.Value.IsTiny(Config.Epsilon)))
             {
                 AddRuntimeMessage(GH_RuntimeMessageLevel.Error, "Some Sensor Normals are too tiny to normalize.");
                 return;

@@ -189,7 +189,7 @@ namespace Ultralight
 			if (!DA.GetData(IN_PARAM_NORTH_VECTOR, ref northInput))
 				return;
 
-			if (Math.Abs(northInput.Z) > 1.192093E-07)
+			if (Math.Abs(northInput.Z) > Config.Epsilon)
 			{
 				AddRuntimeMessage(
 					GH_RuntimeMessageLevel.Error,
@@ -197,7 +197,7 @@ namespace Ultralight
 				return;
 			}
 
-			if (!northInput.IsValid || (Math.Abs(northInput.X) < 1.192093E-07 && Math.Abs(northInput.Y) < 1.192093E-07))
+			if (!northInput.IsValid || (Math.Abs(northInput.X) < Config.Epsilon && Math.Abs(northInput.Y) < Config.Epsilon))
 			{
 				AddRuntimeMessage(
 					GH_RuntimeMessageLevel.Error,

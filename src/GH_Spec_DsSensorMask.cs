@@ -48,7 +48,7 @@ namespace Ultralight
                 description: "Part of the day for which to enable (keep unmasked) Direct Sunlight time from the Sensor results.\nUnits: Hours.",
                 access: GH_ParamAccess.list
             );
-            pManager[1].Optional = true;
+            pManager[IN_PARAM_MASK_HOUR_INTERVALS].Optional = true;
         }
 
         protected override void RegisterOutputParams(GH_OutputParamManager pManager)

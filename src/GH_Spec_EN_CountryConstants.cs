@@ -73,7 +73,7 @@ namespace Ultralight
                 description += i + " = " + CountryNames[i] + "\n";
             }
             description = description.TrimEnd('\n');
-            pManager.AddIntegerParameter("Country Index", "CountryIdx", "Index of the country to deconstruct [0 to 32].\n" + description, GH_ParamAccess.item, 26);
+            pManager.AddIntegerParameter("Country Index", "CountryIdx", "Index of the country to deconstruct [0 to 32].\n" + description, GH_ParamAccess.item, (int)Country.Germany);
             Grasshopper.Kernel.Parameters.Param_Integer countryIndex = pManager[IN_PARAM_COUNTRY_INDEX] as Param_Integer;
 
             for (int i = 0; i < CountryNames.Length; i += 1)

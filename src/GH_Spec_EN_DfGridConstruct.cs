@@ -104,7 +104,7 @@ namespace Ultralight
             Vector3d vOrientation = new Vector3d(0.0, 1.0, 0.0);
             if (!DA.GetData(IN_PARAM_ORIENTATION, ref vOrientation))
             { AddRuntimeMessage(GH_RuntimeMessageLevel.Warning, "Failed to collect Orientation."); return; }
-            if (Math.Abs(vOrientation.Z) > 1.1920929e-07)
+            if (Math.Abs(vOrientation.Z) > Config.Epsilon)
             { AddRuntimeMessage(GH_RuntimeMessageLevel.Error, "Orientation must be planar."); return; }
             Vector2d Base = new Vector2d(0.0, 1.0);
             Vector2d Orientation = new Vector2d(vOrientation.X, vOrientation.Y);

@@ -44,11 +44,11 @@ namespace Ultralight
         {
             pManager.AddGeometryParameter("Geometry", "G", "Brep or Mesh to evaluate.", GH_ParamAccess.list);
             pManager.AddNumberParameter("Face Size", "F", "Maximum size of the faces of the mesh. Only applies to Breps that are converted to meshes.", GH_ParamAccess.item);
-            pManager[1].Optional = true;
+            pManager[PARAM_IN_FACE_SIZE].Optional = true;
             pManager.AddNumberParameter("Max Normal Elevation", "MNE", "Threshold for the normal elevation angle. (Optional)\nIf the (absolute value of the) elevation of a normal of a face is above this limit, the face will not count. This helps remove horizontal surfaces.", GH_ParamAccess.item, RhinoMath.ToRadians(90));
             pManager.AddNumberParameter("Sensor Offset", "D", "Distance of the sensor from the mesh.\nThis is to prevent the sensor from being on the surface of the geometry.", GH_ParamAccess.item, 0.1);
             pManager.AddCurveParameter("Lots", "L", "Outlines of lots that should be taken into consideration. (Optional)\nOnly faces facing the lots will be turned into sensors.", GH_ParamAccess.list);
-            pManager[4].Optional = true;
+            pManager[PARAM_IN_LOTS].Optional = true;
             pManager.AddNumberParameter("Max Lot Angle", "MLA", "Maximum normal deviation angle to the lot to make the face count as a sensor.", GH_ParamAccess.item, RhinoMath.ToRadians(90));
         }
 

@@ -207,7 +207,7 @@ namespace Ultralight
                 }
             }
 
-            if (!DA.GetData(1, ref north))
+            if (!DA.GetData(IN_PARAM_NORTH_VECTOR, ref north))
             {
                 return;
             }
