@@ -119,7 +119,7 @@ namespace Ultralight
             Param_Integer countryParam = pManager[IN_PARAM_COUNTRY_INDEX] as Param_Integer;
             for (var i = 0; i < CountryNames.Length; i++)
             {
-                countryParam.AddNamedValue(CountryNames[i], (int)i);
+                countryParam.AddNamedValue(CountryNames[i], i);
             }
 
             pManager.AddIntegerParameter(
@@ -229,7 +229,7 @@ namespace Ultralight
              * GEOMETRY
              */
 
-            int instanceSkippedCount = 0;
+            int nonOpaqueSkippedCount = 0;
             int unsupportedSkippedCount = 0;
             Material geometryMaterial = new Material();
             geometryMaterial.ty = MaterialType.Lambertian;
@@ -242,7 +242,7 @@ namespace Ultralight
                 {
                     if (GhSceneGeometry.Material.ty != MaterialType.Lambertian)
                     {
-                        ++instanceSkippedCount;
+                        ++nonOpaqueSkippedCount;
                         continue;
                     }
 
@@ -282,10 +282,10 @@ namespace Ultralight
                 ++unsupportedSkippedCount;
             }
 
-            if (instanceSkippedCount > 0)
+            if (nonOpaqueSkippedCount > 0)
             {
                 AddRuntimeMessage(GH_RuntimeMessageLevel.Warning,
-                    $"Only opaque Scene Geometry is supported. Skipped {instanceSkippedCount} " +
+                    $"Only opaque Scene Geometry is supported. Skipped {nonOpaqueSkippedCount} " +
                     $"non-opaque Scene Geometries.");
             }
 
@@ -386,8 +386,8 @@ namespace Ultralight
             foreach (var sceneGeometry in sceneGeometries)
             {
                 var mesh = sceneGeometry.Mesh;
-                var matIndex = sceneGeometry.Material;
-                materialToIndex.TryGetValue(matIndex, out var materialIndex);
+                var material = sceneGeometry.Material;
+                materialToIndex.TryGetValue(material, out var materialIndex);
 
                 // MeshFaces guarantees triangle mesh at this point
                 var faceList = mesh.Faces;
@@ -515,13 +515,13 @@ namespace Ultralight
             DA.SetDataTree(OUT_PARAM_PER_SENSOR_TIME, DSPerPtTimes);
         }
 
-        private static unsafe (float minTime, float timeFor1LxMargin, float maxTime) GetDsTargetLevels()
+        private static unsafe (float low, float medium, float high) GetDsTargetLevels()
         {
-            UInt32 minTime;
-            UInt32 timeFor1LxMargin;
-            UInt32 maxTime;
-            UltralightBindings.ultralight_ds_target_levels(&minTime, &timeFor1LxMargin, &maxTime);
-            return ((float)minTime/3.6E6f, (float)timeFor1LxMargin/3.6E6f, (float)maxTime/3.6E6f);
+            UInt32 low;
+            UInt32 medium;
+            UInt32 high;
+            UltralightBindings.ultralight_ds_target_levels(&low, &medium, &high);
+            return ((float)low/3.6E6f, (float)medium/3.6E6f, (float)high/3.6E6f);
         }
 
         private static string[] GetCountryNames()

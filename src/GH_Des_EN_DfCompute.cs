@@ -206,7 +206,6 @@ namespace Ultralight
                         AddRuntimeMessage(GH_RuntimeMessageLevel.Error, "Orientations must be planar.");
                         return;
                     }
-                    testPlanar = goo.Value;
                     if (Math.Abs(testPlanar.X) < Config.Epsilon && Math.Abs(testPlanar.Y) < Config.Epsilon)
                     {
                         AddRuntimeMessage(GH_RuntimeMessageLevel.Error, "Orientations projected onto the XY plane must be non-zero.");
@@ -232,7 +231,7 @@ namespace Ultralight
             List<DfSensor> sensors = new List<DfSensor>();
 
             // Boundary polylines from different rooms may be aligned oddly, carry around the sensor count per grid branch.
-            List<int> firstSensorIndices = new List<int>();
+            List<int> sensorCounts = new List<int>();
             // Grid cell data
             DataTree<Rectangle3d> rectangleTree = new DataTree<Rectangle3d>();
 
@@ -249,7 +248,7 @@ namespace Ultralight
                 List<GH_Curve> roomPolylines = boundsPerRoom.Branches[outBranchIndex];
                 if (roomPolylines.Count == 0)
                 {
-                    firstSensorIndices.Add(0);
+                    sensorCounts.Add(0);
                     continue;
                 }
 
@@ -272,7 +271,7 @@ namespace Ultralight
                     if (linePoints.IsClosed == false)
                     {
                         linePoints.Add(linePoints[0]);
-                        wereLinesOpen |= true;
+                        wereLinesOpen = true;
                     }
                     roomPolyline.AddRange(linePoints);
                 }
@@ -429,7 +428,7 @@ namespace Ultralight
                     rectangleTree.Add(rect, branchPath);
                 }
 
-                firstSensorIndices.Add(sensorsBuffer.Length);
+                sensorCounts.Add(sensorsBuffer.Length);
             }
 
             // Output only grid cells as a preview
@@ -616,7 +615,7 @@ namespace Ultralight
                 perRoomSatisfaction.EnsurePath(roomDataPath);
 
                 // Distribute sensor values into appropriate data tree branches
-                int sensorValueCount = firstSensorIndices[roomIndex];
+                int sensorValueCount = sensorCounts[roomIndex];
                 float[] dataValuesList = new float[sensorValueCount];
                 for (int i = 0; i < sensorValueCount; ++i)
                 {

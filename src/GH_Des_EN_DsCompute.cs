@@ -183,7 +183,7 @@ public class GH_Des_EN_DsCompute : GH_Component
         var northVectorLocal = new Rhino.Geometry.Vector2d(northVectorGh.X, northVectorGh.Y);
         var northAngleDegrees = Maths.SignedVectorAngle(northVectorGlobal, northVectorLocal);
 
-        int oldZeroThicknessCount = 0;
+        int nonOpaqueCount = 0;
         int unsupportedCount = 0;
         var lambertianMaterial = default(Material);
         lambertianMaterial.ty = MaterialType.Lambertian;
@@ -194,7 +194,7 @@ public class GH_Des_EN_DsCompute : GH_Component
             {
                 if (sceneGeometry.Material.ty != MaterialType.Lambertian)
                 {
-                    oldZeroThicknessCount++;
+                    nonOpaqueCount++;
                     continue;
                 }
                 materialGeometry.Add(sceneGeometry);
@@ -219,9 +219,9 @@ public class GH_Des_EN_DsCompute : GH_Component
             unsupportedCount++;
         }
 
-        if (oldZeroThicknessCount > 0)
+        if (nonOpaqueCount > 0)
         {
-            AddRuntimeMessage(GH_RuntimeMessageLevel.Warning, $"Only opaque Scene Geometry is supported. Skipped {oldZeroThicknessCount} " +
+            AddRuntimeMessage(GH_RuntimeMessageLevel.Warning, $"Only opaque Scene Geometry is supported. Skipped {nonOpaqueCount} " +
                 $"non-opaque Scene Geometries.");
         }
         if (unsupportedCount > 0)
@@ -252,7 +252,7 @@ public class GH_Des_EN_DsCompute : GH_Component
             return;
         }
         CountryConstants countryConstants;
-        UltralightBindings.ultralight_country_constants((Country)(uint)countryIndex, &countryConstants);
+        UltralightBindings.ultralight_country_constants((Country)countryIndex, &countryConstants);
 
         bool sensorTooFarDetected = false;
         var sensors = new DsSensor[sensorCount];
@@ -388,11 +388,11 @@ public class GH_Des_EN_DsCompute : GH_Component
 
         ctr = 0;
 
-        uint goalLevelMinorue = 0, goalLevelMajorDe = 0, goalLevelMajorSe = 0;
+        uint targetLevelLow = 0, targetLevelMedium = 0, targetLevelHigh = 0;
         UltralightBindings.ultralight_ds_target_levels(
-            &goalLevelMinorue,
-            &goalLevelMajorDe,
-            &goalLevelMajorSe);
+            &targetLevelLow,
+            &targetLevelMedium,
+            &targetLevelHigh);
 
         var results = new DataTree<GH_Des_EN_DsResultsApartment>();
         for (int i = 0; i < aptTree.Paths.Count; ++i)
@@ -476,14 +476,14 @@ public class GH_Des_EN_DsCompute : GH_Component
         DA.SetDataTree(OUT_PARAM_APT_RESULTS, results);
     }
 
-    static unsafe (float minorue, float majorDe, float majorSe) GetDsTargetLevels()
+    static unsafe (float low, float medium, float high) GetDsTargetLevels()
     {
-        uint minorue = 0, majorDe = 0, majorSe = 0;
-        UltralightBindings.ultralight_ds_target_levels(&minorue, &majorDe, &majorSe);
+        uint low = 0, medium = 0, high = 0;
+        UltralightBindings.ultralight_ds_target_levels(&low, &medium, &high);
         return (
-            minorue / (float)MILLIS_PER_HOUR, 
-            majorDe / (float)MILLIS_PER_HOUR, 
-            majorSe / (float)MILLIS_PER_HOUR);
+            low / (float)MILLIS_PER_HOUR, 
+            medium / (float)MILLIS_PER_HOUR, 
+            high / (float)MILLIS_PER_HOUR);
     }
 
     static string[] GetCountryNames()

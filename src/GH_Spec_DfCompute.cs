@@ -231,10 +231,10 @@ namespace Ultralight
                 }
             }
 
-            int principalDataLength = IsValidPrincipalParameterIndex ? PrincipalParameterIndex : IN_PARAM_SENSOR_POSITIONS;
-            IGH_Structure trackLengthData = Params.Input[principalDataLength].VolatileData;
-            int trackLengthPathCount = trackLengthData.PathCount;
-            IList<GH_Path> trackLengthPaths = trackLengthData.Paths;
+            int principalParamIndex = IsValidPrincipalParameterIndex ? PrincipalParameterIndex : IN_PARAM_SENSOR_POSITIONS;
+            IGH_Structure principalData = Params.Input[principalParamIndex].VolatileData;
+            int pathCount = principalData.PathCount;
+            IList<GH_Path> paths = principalData.Paths;
 
             var daylightFactorForPoints = new DataTree<double>();
             byte[] errorBuffer = new byte[1 << 13]; // 8 KiB
@@ -243,7 +243,6 @@ namespace Ultralight
             int sceneCount = scenes.PathCount - (leftoversPresent ? 1 : 0);
             for (int i = 0; i < sceneCount; ++i)
             {
-                _ = scenes.Branches[i];
                 var scene = scenes.Branches[i][0];
 
                 int relativeSensorPositionBranch = Math.Min(i, sensorPositions.PathCount - 1);
@@ -289,25 +288,24 @@ namespace Ultralight
 
                 List<double> currentGroupResult = sensorArray.Select(s => (double)s.value).ToList();
 
-                GH_Path trackLength;
-                if (trackLengthPathCount > i)
+                GH_Path resultTreePath;
+                if (pathCount > i)
                 {
-                    trackLength = trackLengthPaths[i];
+                    resultTreePath = paths[i];
                 }
                 else
                 {
-                    GH_Path lastKnownTrackLength = trackLengthPaths[trackLengthPathCount - 1];
-                    trackLength = lastKnownTrackLength.Increment(lastKnownTrackLength.Length - 1, i - trackLengthPathCount + 1);
+                    GH_Path lastPath = paths[pathCount - 1];
+                    resultTreePath = lastPath.Increment(lastPath.Length - 1, i - pathCount + 1);
                 }
 
-                daylightFactorForPoints.EnsurePath(trackLength);
-                daylightFactorForPoints.AddRange(currentGroupResult, trackLength);
+                daylightFactorForPoints.EnsurePath(resultTreePath);
+                daylightFactorForPoints.AddRange(currentGroupResult, resultTreePath);
             }
 
             if (leftoversPresent)
             {
                 int lastSceneBranchIdx = scenes.PathCount - 1;
-                _ = scenes.Branches[lastSceneBranchIdx];
                 var scene = scenes.Branches[lastSceneBranchIdx][0];
 
                 int sensorCount = 0;
@@ -367,22 +365,22 @@ namespace Ultralight
                     List<GH_Point> pointSensorGroup = sensorPositions.Branches[i];
                     var currentGroupResult = new List<double>(pointSensorGroup.Count);
 
-                    GH_Path trackLength;
-                    if (trackLengthPathCount > i)
+                    GH_Path resultTreePath;
+                    if (pathCount > i)
                     {
-                        trackLength = trackLengthPaths[i];
+                        resultTreePath = paths[i];
                     }
                     else
                     {
-                        GH_Path lastKnownTrackLength = trackLengthPaths[trackLengthPathCount - 1];
-                        trackLength = lastKnownTrackLength.Increment(lastKnownTrackLength.Length - 1, i - trackLengthPathCount + 1);
+                        GH_Path lastPath = paths[pathCount - 1];
+                        resultTreePath = lastPath.Increment(lastPath.Length - 1, i - pathCount + 1);
                     }
 
                     for (int j = 0; j < pointSensorGroup.Count; ++j)
                         currentGroupResult.Add(sensorArray[offset++].value);
 
-                    daylightFactorForPoints.EnsurePath(trackLength);
-                    daylightFactorForPoints.AddRange(currentGroupResult, trackLength);
+                    daylightFactorForPoints.EnsurePath(resultTreePath);
+                    daylightFactorForPoints.AddRange(currentGroupResult, resultTreePath);
                 }
             }
 
