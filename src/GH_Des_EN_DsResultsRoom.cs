@@ -97,13 +97,13 @@ namespace Ultralight
             _year = year;
             _northAngle = northAngle;
 
-            var apartmentPositionBox = BoundingBox.Empty;
+            var roomPositionBox = BoundingBox.Empty;
             foreach (var windowSensor in _windowSensors)
             {
                 var windowPosition = new Point3d(windowSensor.position.x, windowSensor.position.y, windowSensor.position.z);
-                apartmentPositionBox.Union(windowPosition);
+                roomPositionBox.Union(windowPosition);
             }
-            _roomPosition = apartmentPositionBox.Center;
+            _roomPosition = roomPositionBox.Center;
         }
 
         /// <summary>

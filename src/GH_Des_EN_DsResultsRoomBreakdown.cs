@@ -9,7 +9,7 @@ namespace Ultralight
 	/// </summary>
 	public class GH_Des_EN_DsResultsRoomBreakdown : GH_Component
 	{
-		private const int IN_PARAM_APT_RESULTS = 0;
+		private const int IN_PARAM_ROOM_RESULTS = 0;
 
 		private const int OUT_PARAM_ROOM_HOURS = 0;
 		private const int OUT_PARAM_ROOM_SATISFACTION_LEVEL = 1;
@@ -66,7 +66,7 @@ namespace Ultralight
 		{
 			GH_Des_EN_DsResultsRoom roomResults = null;
 
-			if(!DA.GetData(IN_PARAM_APT_RESULTS, ref roomResults))
+			if(!DA.GetData(IN_PARAM_ROOM_RESULTS, ref roomResults))
 			{
 				AddRuntimeMessage(GH_RuntimeMessageLevel.Warning, "Failed to collect Direct Sunlight Room Results.");
 				return;
@@ -80,10 +80,10 @@ namespace Ultralight
 
 			List<GH_Des_EN_DsResultsWindow> windowResults = new List<GH_Des_EN_DsResultsWindow>();
 
-			for(int roomIdx = 0; roomIdx < roomResults.WindowSensors.Length; roomIdx++)
+			for(int windowIdx = 0; windowIdx < roomResults.WindowSensors.Length; windowIdx++)
 			{
 				GH_Des_EN_DsResultsWindow windowResult = new GH_Des_EN_DsResultsWindow(
-					roomResults.WindowSensors[roomIdx],
+					roomResults.WindowSensors[windowIdx],
 					roomResults.Latitude, roomResults.Longitude, roomResults.TimeZone,
 					roomResults.Day, roomResults.Month, roomResults.Year,
 					roomResults.NorthAngle

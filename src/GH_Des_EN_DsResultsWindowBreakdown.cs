@@ -8,7 +8,7 @@ namespace Ultralight
 	/// </summary>
 	public class GH_Des_EN_DsResultsWindowBreakdown : GH_Component
 	{
-		private const int IN_PARAM_APT_RESULTS = 0;
+		private const int IN_PARAM_WINDOW_RESULTS = 0;
 
 		private const int OUT_PARAM_WINDOW_HOURS = 0;
 		private const int OUT_PARAM_WINDOW_SATISFACTION_LEVEL = 1;
@@ -59,7 +59,7 @@ namespace Ultralight
 		{
 			GH_Des_EN_DsResultsWindow windowResults = null;
 
-			if(!DA.GetData(IN_PARAM_APT_RESULTS, ref windowResults))
+			if(!DA.GetData(IN_PARAM_WINDOW_RESULTS, ref windowResults))
 			{
 				AddRuntimeMessage(GH_RuntimeMessageLevel.Warning, "Failed to collect Direct Sunlight Window Results.");
 				return;

@@ -92,27 +92,27 @@ namespace Ultralight
         }
         public override string ToString()
         {
-            int num = this.RoomWindowCounts.Length;
-            return string.Format("DS Apartment containing {0} {1}.", num, (num == 1) ? "room" : "rooms");
+            int roomCount = this.RoomWindowCounts.Length;
+            return string.Format("DS Apartment containing {0} {1}.", roomCount, (roomCount == 1) ? "room" : "rooms");
         }
         public bool Write(GH_IWriter writer)
         {
 
-            int num = this.RoomWindowCounts.Length;
-            int num2 = this.SensorPositions.Length;
-            writer.SetInt32("WindowCount", num2);
-            writer.SetInt32("RoomCount", num);
-            for (int i = 0; i < num2; i++)
+            int roomCount = this.RoomWindowCounts.Length;
+            int windowCount = this.SensorPositions.Length;
+            writer.SetInt32("WindowCount", windowCount);
+            writer.SetInt32("RoomCount", roomCount);
+            for (int i = 0; i < windowCount; i++)
             {
-                Point3d point3d = this.SensorPositions[i];
-                writer.SetDouble("SensorPositionX", i, point3d.X);
-                writer.SetDouble("SensorPositionY", i, point3d.Y);
-                writer.SetDouble("SensorPositionZ", i, point3d.Z);
-                Vector2d vector2d = this.SensorNormals[i];
-                writer.SetDouble("SensorNormalX", i, vector2d.X);
-                writer.SetDouble("SensorNormalY", i, vector2d.Y);
+                Point3d position = this.SensorPositions[i];
+                writer.SetDouble("SensorPositionX", i, position.X);
+                writer.SetDouble("SensorPositionY", i, position.Y);
+                writer.SetDouble("SensorPositionZ", i, position.Z);
+                Vector2d normal = this.SensorNormals[i];
+                writer.SetDouble("SensorNormalX", i, normal.X);
+                writer.SetDouble("SensorNormalY", i, normal.Y);
             }
-            for (int j = 0; j < num; j++)
+            for (int j = 0; j < roomCount; j++)
             {
                 writer.SetInt32("RoomWindowCounts", j, this.RoomWindowCounts[j]);
             }
@@ -120,48 +120,48 @@ namespace Ultralight
         }
         public bool Read(GH_IReader reader)
         {
-            int value = 0;
-            if (!reader.TryGetInt32("WindowCount", ref value) || value < 0)
+            int windowCount = 0;
+            if (!reader.TryGetInt32("WindowCount", ref windowCount) || windowCount < 0)
             {
                 return false;
             }
-            int value2 = 0;
-            if (!reader.TryGetInt32("RoomCount", ref value2) || value2 < 0)
+            int roomCount = 0;
+            if (!reader.TryGetInt32("RoomCount", ref roomCount) || roomCount < 0)
             {
                 return false;
             }
-            this._sensorPositions = new Point3d[value];
-            this._sensorNormals = new Vector2d[value];
-            for (int i = 0; i < value; i++)
+            this._sensorPositions = new Point3d[windowCount];
+            this._sensorNormals = new Vector2d[windowCount];
+            for (int i = 0; i < windowCount; i++)
             {
-                double value3 = 0.0;
-                double value4 = 0.0;
-                double value5 = 0.0;
-                if (!reader.TryGetDouble("SensorPositionX", i, ref value3) || !reader.TryGetDouble("SensorPositionY", i, ref value4) || !reader.TryGetDouble("SensorPositionZ", i, ref value5))
+                double positionX = 0.0;
+                double positionY = 0.0;
+                double positionZ = 0.0;
+                if (!reader.TryGetDouble("SensorPositionX", i, ref positionX) || !reader.TryGetDouble("SensorPositionY", i, ref positionY) || !reader.TryGetDouble("SensorPositionZ", i, ref positionZ))
                 {
                     return false;
                 }
-                this._sensorPositions[i].X = value3;
-                this._sensorPositions[i].Y = value4;
-                this._sensorPositions[i].Z = value5;
-                double value6 = 0.0;
-                double value7 = 0.0;
-                if (!reader.TryGetDouble("SensorNormalX", i, ref value6) || !reader.TryGetDouble("SensorNormalY", i, ref value7))
+                this._sensorPositions[i].X = positionX;
+                this._sensorPositions[i].Y = positionY;
+                this._sensorPositions[i].Z = positionZ;
+                double normalX = 0.0;
+                double normalY = 0.0;
+                if (!reader.TryGetDouble("SensorNormalX", i, ref normalX) || !reader.TryGetDouble("SensorNormalY", i, ref normalY))
                 {
                     return false;
                 }
-                this._sensorNormals[i].X = value6;
-                this._sensorNormals[i].Y = value7;
+                this._sensorNormals[i].X = normalX;
+                this._sensorNormals[i].Y = normalY;
             }
-            this._roomWindowCounts = new int[value2];
-            for (int j = 0; j < value2; j++)
+            this._roomWindowCounts = new int[roomCount];
+            for (int j = 0; j < roomCount; j++)
             {
-                int value8 = 0;
-                if (!reader.TryGetInt32("RoomWindowCounts", j, ref value8) || value8 < 0)
+                int roomWindowCount = 0;
+                if (!reader.TryGetInt32("RoomWindowCounts", j, ref roomWindowCount) || roomWindowCount < 0)
                 {
                     return false;
                 }
-                this._roomWindowCounts[j] = value8;
+                this._roomWindowCounts[j] = roomWindowCount;
             }
             return true;
         }
@@ -169,22 +169,22 @@ namespace Ultralight
         {
             get
             {
-                BoundingBox empty = BoundingBox.Empty;
-                foreach (Point3d point3d in this.SensorPositions)
+                BoundingBox box = BoundingBox.Empty;
+                foreach (Point3d position in this.SensorPositions)
                 {
-                    empty.Union(point3d);
+                    box.Union(position);
                 }
-                return empty;
+                return box;
             }
         }
         public void DrawViewportWires(GH_PreviewWireArgs args)
         {
             for (int i = 0; i < this.SensorPositions.Length; i++)
             {
-                Point3d point3d = this.SensorPositions[i];
-                args.Pipeline.DrawPoint(point3d, Rhino.Display.PointStyle.ActivePoint, 4, args.Color);
-                Vector2d vector2d = this.SensorNormals[i];
-                args.Pipeline.DrawArrow(new Line(point3d, point3d + new Vector3d(vector2d.X, vector2d.Y, 0.0)), args.Color);
+                Point3d position = this.SensorPositions[i];
+                args.Pipeline.DrawPoint(position, Rhino.Display.PointStyle.ActivePoint, 4, args.Color);
+                Vector2d normal = this.SensorNormals[i];
+                args.Pipeline.DrawArrow(new Line(position, position + new Vector3d(normal.X, normal.Y, 0.0)), args.Color);
             }
         }
         public void DrawViewportMeshes(GH_PreviewMeshArgs args)

@@ -59,13 +59,13 @@ namespace Ultralight
 				return;
 			}
 
-			GH_Des_EN_DsSensorsApartment aptResults = new(
+			GH_Des_EN_DsSensorsApartment apartment = new(
 				rooms.Select(r => r.SensorPositions.Length).ToArray(),
 				rooms.SelectMany(r => r.SensorPositions).ToArray(),
 				rooms.SelectMany(r => r.SensorNormals).ToArray()
 			);
 
-			DA.SetData(OUT_PARAM_APT, aptResults);
+			DA.SetData(OUT_PARAM_APT, apartment);
 		}
 	}
 }

@@ -125,9 +125,9 @@ namespace Ultralight
 				sensorPositions[i] = positions[Math.Min(i, positions.Count - 1)].Value;
 			}
 
-			GH_Des_EN_DsSensorsRoom roomResults = new(sensorPositions, normalVectors);
+			GH_Des_EN_DsSensorsRoom room = new(sensorPositions, normalVectors);
 
-			DA.SetData(OUT_PARAM_ROOM, roomResults);
+			DA.SetData(OUT_PARAM_ROOM, room);
 		}
 	}
 }

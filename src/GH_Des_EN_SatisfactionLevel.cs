@@ -59,14 +59,14 @@ namespace Ultralight
         {
             if (typeof(T).IsAssignableFrom(typeof(GH_Integer)))
             {
-                GH_Integer gh_Integer = new GH_Integer((int)((byte)this.SatisfactionLevel));
-                target = (T)((object)gh_Integer);
+                GH_Integer gh_Integer = new GH_Integer((byte)this.SatisfactionLevel);
+                target = (T)(object)gh_Integer;
                 return true;
             }
             if (typeof(T).IsAssignableFrom(typeof(GH_Number)))
             {
-                GH_Number gh_Number = new GH_Number((double)((byte)this.SatisfactionLevel));
-                target = (T)((object)gh_Number);
+                GH_Number gh_Number = new GH_Number((byte)this.SatisfactionLevel);
+                target = (T)(object)gh_Number;
                 return true;
             }
             target = default(T);
@@ -90,17 +90,17 @@ namespace Ultralight
         }
         public bool Write(GH_IWriter writer)
         {
-            writer.SetInt32("SatisfactionLevel", (int)((byte)this.SatisfactionLevel));
+            writer.SetInt32("SatisfactionLevel", (byte)this.SatisfactionLevel);
             return true;
         }
         public bool Read(GH_IReader reader)
         {
             int value = 0;
-            if (!reader.TryGetInt32("SatisfactionLevel", ref value) || value < 0 || value > byte.MaxValue || !Enum.IsDefined(typeof(SatisfactionLevel), (SatisfactionLevel)((byte)value)))
+            if (!reader.TryGetInt32("SatisfactionLevel", ref value) || value < 0 || value > byte.MaxValue || !Enum.IsDefined(typeof(SatisfactionLevel), (SatisfactionLevel)value))
             {
                 return false;
             }
-            this._satisfactionLevel = (SatisfactionLevel)((byte)value);
+            this._satisfactionLevel = (SatisfactionLevel)value;
             return true;
         }
         private SatisfactionLevel _satisfactionLevel;

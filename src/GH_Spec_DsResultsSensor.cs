@@ -79,7 +79,7 @@ namespace Ultralight
         {
             if (typeof(T).IsAssignableFrom(typeof(GH_Number)))
             {
-                GH_Number gh_Number = new GH_Number((double)Sensor.millis / 1000.0 / 60.0 / 60.0);
+                GH_Number gh_Number = new GH_Number(Sensor.millis / 1000.0 / 60.0 / 60.0);
                 target = (T)(object)gh_Number;
                 return true;
             }
@@ -95,7 +95,7 @@ namespace Ultralight
             }
             if (typeof(T).IsAssignableFrom(typeof(GH_Point)))
             {
-                GH_Point gh_Point = new GH_Point(new Point3d((double)Sensor.position.x, (double)Sensor.position.y, (double)Sensor.position.z));
+                GH_Point gh_Point = new GH_Point(new Point3d(Sensor.position.x, Sensor.position.y, Sensor.position.z));
                 target = (T)(object)gh_Point;
                 return true;
             }
@@ -118,10 +118,10 @@ namespace Ultralight
         }
         public override string ToString()
         {
-            double num = (double)this.Sensor.millis / 1000.0 / 60.0 / 60.0;
-            double num2 = Math.Floor(num);
-            double num3 = Math.Round(60.0 * (num - num2));
-            return string.Format("DS Sensor results: {0}h {1}m of Direct Sunlight, satisfaction level {2}.", num2, num3, this.Sensor.satisfaction_level);
+            double hoursExact = this.Sensor.millis / 1000.0 / 60.0 / 60.0;
+            double hours = Math.Floor(hoursExact);
+            double minutes = Math.Round(60.0 * (hoursExact - hours));
+            return string.Format("DS Sensor results: {0}h {1}m of Direct Sunlight, satisfaction level {2}.", hours, minutes, this.Sensor.satisfaction_level);
         }
         public bool Write(GH_IO.Serialization.GH_IWriter writer)
         {
@@ -143,8 +143,8 @@ namespace Ultralight
         {
             get
             {
-                Point3d point3d= new Point3d((double)this.Sensor.position.x, (double)this.Sensor.position.y, (double)this.Sensor.position.z);
-                BoundingBox result= new BoundingBox(point3d, point3d);
+                Point3d position = new Point3d(this.Sensor.position.x, this.Sensor.position.y, this.Sensor.position.z);
+                BoundingBox result = new BoundingBox(position, position);
                 result.Inflate(1.0);
                 return result;
             }

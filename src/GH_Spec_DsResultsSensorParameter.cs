@@ -78,20 +78,20 @@ namespace Ultralight
                     BoundingBox cbox = BoundingBox.Empty;
                     foreach ( var obj in VolatileData.AllData(true) )
                     {
-                        if ( !(obj is GH_Spec_DsResultsSensor tgh) )
+                        if ( !(obj is GH_Spec_DsResultsSensor sensorResult) )
                             continue;
 
-                        cbox.Union( tgh.PreviewMeshes.Shaded.GetBoundingBox(false) );
-                        cbox.Union( tgh.PreviewMeshes.Lit.GetBoundingBox(false) );
+                        cbox.Union( sensorResult.PreviewMeshes.Shaded.GetBoundingBox(false) );
+                        cbox.Union( sensorResult.PreviewMeshes.Lit.GetBoundingBox(false) );
                     }
 
                     foreach ( var obj in this.PersistentData )
                     {
-                        if ( !(obj is GH_Spec_DsResultsSensor tgh) )
+                        if ( !(obj is GH_Spec_DsResultsSensor sensorResult) )
                             continue;
 
-                        cbox.Union( tgh.PreviewMeshes.Shaded.GetBoundingBox(false) );
-                        cbox.Union( tgh.PreviewMeshes.Lit.GetBoundingBox(false) );
+                        cbox.Union( sensorResult.PreviewMeshes.Shaded.GetBoundingBox(false) );
+                        cbox.Union( sensorResult.PreviewMeshes.Lit.GetBoundingBox(false) );
                     }
 
                     this._clippingBoxNeedsUpdate = false;
@@ -118,28 +118,28 @@ namespace Ultralight
                 foreach (var obj in VolatileData.AllData(false).Concat( PersistentData ))
                 {
 
-                    if( !(obj is GH_Spec_DsResultsSensor tgh) )
+                    if( !(obj is GH_Spec_DsResultsSensor sensorResult) )
                         continue;
                     
-                    Mesh tgh_mesh = new Mesh();
-                    tgh_mesh.Append( tgh.PreviewMeshes.Shaded );
-                    tgh_mesh.Append( tgh.PreviewMeshes.Lit );
+                    Mesh resultMesh = new Mesh();
+                    resultMesh.Append( sensorResult.PreviewMeshes.Shaded );
+                    resultMesh.Append( sensorResult.PreviewMeshes.Lit );
 
-                    _previewMesh.Vertices.AddVertices(tgh_mesh.Vertices);
+                    _previewMesh.Vertices.AddVertices(resultMesh.Vertices);
 
-                    foreach( MeshFace tghMF in tgh_mesh.Faces )
+                    foreach( MeshFace face in resultMesh.Faces )
                     {
-                        if( tghMF.IsQuad )
-                            _previewMesh.Faces.AddFace( tghMF.A + index, tghMF.B + index, tghMF.C + index, tghMF.D + index );
+                        if( face.IsQuad )
+                            _previewMesh.Faces.AddFace( face.A + index, face.B + index, face.C + index, face.D + index );
                         else
-                            _previewMesh.Faces.AddFace( tghMF.A + index, tghMF.B + index, tghMF.C + index );
+                            _previewMesh.Faces.AddFace( face.A + index, face.B + index, face.C + index );
                     }
-                    foreach( Vector3f tghVec in tgh_mesh.Normals )
-                        _previewMesh.Normals.Add(tghVec);
-                    foreach( System.Drawing.Color tghCol in tgh_mesh.VertexColors )
-                        _previewMesh.VertexColors.Add(tghCol);
+                    foreach( Vector3f normal in resultMesh.Normals )
+                        _previewMesh.Normals.Add(normal);
+                    foreach( System.Drawing.Color color in resultMesh.VertexColors )
+                        _previewMesh.VertexColors.Add(color);
                     
-                    index += tgh_mesh.Vertices.Count;
+                    index += resultMesh.Vertices.Count;
 
                 }
 
@@ -169,10 +169,10 @@ namespace Ultralight
                 if (!(item is IGH_BakeAwareObject baked)) 
                     continue;
                 
-                List<Guid> tgh_GUIDs = new List<Guid>();
-                baked.BakeGeometry(doc, att, tgh_GUIDs);
+                List<Guid> bakedIds = new List<Guid>();
+                baked.BakeGeometry(doc, att, bakedIds);
 
-                obj_ids.AddRange( tgh_GUIDs );
+                obj_ids.AddRange( bakedIds );
             }
         }
 
