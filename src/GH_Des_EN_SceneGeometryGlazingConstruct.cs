@@ -110,14 +110,14 @@ namespace Ultralight
 				}
 			}
 
-			double trans = 0;
+			double transmittance = 0;
 
-			if(!DA.GetData(IN_PARAM_TRANSMITTANCE, ref trans))
+			if(!DA.GetData(IN_PARAM_TRANSMITTANCE, ref transmittance))
 			{
 				return;
 			}
 
-			if(trans < 0 || trans > 1)
+			if(transmittance < 0 || transmittance > 1)
 			{
 				AddRuntimeMessage(GH_RuntimeMessageLevel.Error, "Transparency must be in range [0 to 1].");
 				return;
@@ -136,12 +136,12 @@ namespace Ultralight
 			Material material = new()
 			{
 				ty = MaterialType.Transparent,
-				p0 = (float)trans,
+				p0 = (float)transmittance,
 			};
 
-			GH_SceneGeometry results = new(mesh, material);
+			GH_SceneGeometry sceneGeometry = new(mesh, material);
 
-			DA.SetData(OUT_PARAM_SCENE_GEOMETRY, results);
+			DA.SetData(OUT_PARAM_SCENE_GEOMETRY, sceneGeometry);
 		}
 	}
 }

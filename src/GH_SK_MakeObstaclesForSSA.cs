@@ -250,8 +250,6 @@ namespace Ultralight
 
                     X.Unitize();
 
-                    Vector3d Y = Vector3d.CrossProduct(X, Vector3d.ZAxis);
-
                     // Project sensor position onto horizontal plane (set Z to ground level)
                     var sensorPosition = origins[j].Value;
                     var sensorAltitude = sensorPosition.Z;
@@ -274,7 +272,7 @@ namespace Ultralight
                         Point3d lotEndPoint = Point3d.Unset;
 
                         double lotStartAngle = double.MaxValue;
-                        double endAngle = double.MinValue;
+                        double lotEndAngle = double.MinValue;
 
                         foreach (Point3d lotPoint in lotPolyline)
                         {
@@ -294,9 +292,9 @@ namespace Ultralight
                                 lotStartPoint = lotPoint;
                             }
 
-                            if (angle > endAngle)
+                            if (angle > lotEndAngle)
                             {
-                                endAngle = angle;
+                                lotEndAngle = angle;
                                 lotEndPoint = lotPoint;
                             }
                         }
@@ -305,7 +303,7 @@ namespace Ultralight
                         {
                             Start = lotEndPoint,
                             End = lotStartPoint,
-                            StartAngle = endAngle,
+                            StartAngle = lotEndAngle,
                             EndAngle = lotStartAngle,
                         };
 
@@ -325,28 +323,28 @@ namespace Ultralight
 
                     List<LotInterval> mergedIntervals = new();
 
-                    var firstInterval = lotIntervals[0];
+                    var currentInterval = lotIntervals[0];
 
                     for (int r = 1; r < lotIntervals.Count; r++)
                     {
                         var interval = lotIntervals[r];
 
-                        if (firstInterval.EndAngle <= interval.StartAngle)
+                        if (currentInterval.EndAngle <= interval.StartAngle)
                         {
-                            if (firstInterval.EndAngle >= interval.EndAngle)
+                            if (currentInterval.EndAngle >= interval.EndAngle)
                             {
-                                firstInterval.End = interval.End;
-                                firstInterval.EndAngle = interval.EndAngle;
+                                currentInterval.End = interval.End;
+                                currentInterval.EndAngle = interval.EndAngle;
                             }
                         }
                         else
                         {
-                            mergedIntervals.Add(firstInterval);
-                            firstInterval = interval;
+                            mergedIntervals.Add(currentInterval);
+                            currentInterval = interval;
                         }
                     }
 
-                    mergedIntervals.Add(firstInterval);
+                    mergedIntervals.Add(currentInterval);
 
                     // Create equivalent obstacle (radius=10m) from horizontal sensor normal and equivalent angle
 
@@ -457,7 +455,6 @@ namespace Ultralight
                         m.Vertices.Add(startPoint);
 
                         radialVector = startVector;
-                        var startLength = startVector.Length;
 
                         m.Vertices.Add(projectedSensorPosition + radialVector);
 
@@ -513,8 +510,6 @@ namespace Ultralight
                         m.Vertices.Add(endPoint);
 
                         radialVector = endVector;
-
-                        var endLenght = endVector.Length;
 
                         m.Vertices.Add(projectedSensorPosition + radialVector);
 
@@ -593,15 +588,15 @@ namespace Ultralight
                         Vector3d toIntervalStart = intervalStart - projectedSensorPosition;
                         Vector3d toIntervalEnd = intervalEnd - projectedSensorPosition;
 
-                        double cosStartAngle = Vector3d.VectorAngle(toIntervalStart, X);
-                        double cosEndAngle = Vector3d.VectorAngle(toIntervalEnd, X);
+                        double intervalStartAngle = Vector3d.VectorAngle(toIntervalStart, X);
+                        double intervalEndAngle = Vector3d.VectorAngle(toIntervalEnd, X);
 
                         Point3d startVectorEnd = intervalStart;
                         Point3d endVectorEnd = intervalEnd;
                         Vector3d startVector2 = toIntervalStart;
                         Vector3d endVector2 = toIntervalEnd;
 
-                        if (cosStartAngle > Math.PI / 2)
+                        if (intervalStartAngle > Math.PI / 2)
                         {
                             Vector3d altStartVector = X;
                             bool cpStart = Vector3d.CrossProduct(X, toIntervalStart).Z < 0;
@@ -612,7 +607,7 @@ namespace Ultralight
                             startVector2 = altStartVector;
                         }
 
-                        if (cosEndAngle > Math.PI / 2)
+                        if (intervalEndAngle > Math.PI / 2)
                         {
                             Vector3d altEndVector = X;
                             bool cpEnd = Vector3d.CrossProduct(X, toIntervalEnd).Z < 0;

@@ -77,30 +77,30 @@ namespace Ultralight
         }
         public override string ToString()
         {
-            int num = this.Mesh.Faces.TriangleCount;
+            int triangleCount = this.Mesh.Faces.TriangleCount;
             switch (this.Material.ty)
             {
                 case MaterialType.Lambertian:
                     {
-                        float p = this.Material.p0;
-                        return string.Format("Scene Geometry with {0} triangles and Lambertian Material with Reflectance = {1}", num, p);
+                        float reflectance = this.Material.p0;
+                        return string.Format("Scene Geometry with {0} triangles and Lambertian Material with Reflectance = {1}", triangleCount, reflectance);
                     }
                 case MaterialType.Transparent:
                     {
-                        float p2 = this.Material.p0;
-                        float p3 = this.Material.p1;
-                        float p4 = this.Material.p2;
-                        return string.Format("Scene Geometry with {0} triangles and Transparent Material with Transmittance = {1}, Front Reflectance = {2}, Back Reflectance = {3}.", new object[] { num, p2, p3, p4 });
+                        float transmittance = this.Material.p0;
+                        float frontReflectance = this.Material.p1;
+                        float backReflectance = this.Material.p2;
+                        return string.Format("Scene Geometry with {0} triangles and Transparent Material with Transmittance = {1}, Front Reflectance = {2}, Back Reflectance = {3}.", new object[] { triangleCount, transmittance, frontReflectance, backReflectance });
                     }
                 case MaterialType.Translucent:
                     {
-                        float p5 = this.Material.p0;
-                        return string.Format("Scene Geometry with {0} triangles and Translucent diffuse Material with Transmittance = {1}.", num, p5);
+                        float transmittance = this.Material.p0;
+                        return string.Format("Scene Geometry with {0} triangles and Translucent diffuse Material with Transmittance = {1}.", triangleCount, transmittance);
                     }
                 default:
                     break;
             }
-            return string.Format("Scene Geometry with {0} triangles and an unknown Material", num);
+            return string.Format("Scene Geometry with {0} triangles and an unknown Material", triangleCount);
         }
         public bool Write(GH_IWriter writer)
         {
@@ -139,19 +139,19 @@ namespace Ultralight
             {
                 return false;
             }
-            long value = 0L;
-            if (!reader.TryGetInt64("MaterialType", ref value))
+            long materialTypeValue = 0L;
+            if (!reader.TryGetInt64("MaterialType", ref materialTypeValue))
             {
                 return false;
             }
             try
             {
-                uint num = Convert.ToUInt32(value);
-                if (!Enum.IsDefined(typeof(MaterialType), num))
+                uint materialType = Convert.ToUInt32(materialTypeValue);
+                if (!Enum.IsDefined(typeof(MaterialType), materialType))
                 {
                     return false;
                 }
-                this.Material.ty = (MaterialType)num;
+                this.Material.ty = (MaterialType)materialType;
             }
             catch
             {
@@ -244,20 +244,20 @@ namespace Ultralight
                     }
                 case MaterialType.Transparent:
                     {
-                        DisplayMaterial dispMat2 = new DisplayMaterial(Color.Cyan, 0.92);
-                        args.Pipeline.DrawMeshShaded(this.Mesh, dispMat2);
+                        DisplayMaterial dispMat = new DisplayMaterial(Color.Cyan, 0.92);
+                        args.Pipeline.DrawMeshShaded(this.Mesh, dispMat);
                         return;
                     }
                 case MaterialType.Translucent:
                     {
-                        DisplayMaterial dispMat3 = new DisplayMaterial(Color.AntiqueWhite, 0.92);
-                        args.Pipeline.DrawMeshShaded(this.Mesh, dispMat3);
+                        DisplayMaterial dispMat = new DisplayMaterial(Color.AntiqueWhite, 0.92);
+                        args.Pipeline.DrawMeshShaded(this.Mesh, dispMat);
                         return;
                     }
                 default:
                     {
-                        DisplayMaterial dispMat4 = new DisplayMaterial(Color.OrangeRed, 0.750);
-                        args.Pipeline.DrawMeshShaded(this.Mesh, dispMat4);
+                        DisplayMaterial dispMat = new DisplayMaterial(Color.OrangeRed, 0.750);
+                        args.Pipeline.DrawMeshShaded(this.Mesh, dispMat);
                         return;
                     }
             }

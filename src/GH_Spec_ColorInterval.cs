@@ -75,10 +75,10 @@ namespace Ultralight
         }
         public override bool CastFrom(object source)
         {
-            GH_Colour gh_Colour = source as GH_Colour;
-            if (gh_Colour != null)
+            GH_Colour colour = source as GH_Colour;
+            if (colour != null)
             {
-                this.Value = new ValueTuple<Color, Color>(gh_Colour.Value, gh_Colour.Value);
+                this.Value = new ValueTuple<Color, Color>(colour.Value, colour.Value);
                 return true;
             }
             return false;

@@ -52,27 +52,27 @@ namespace Ultralight
         #region SolveInstance
         protected override void SolveInstance(IGH_DataAccess DA)
         {
-            Grasshopper.Kernel.Data.GH_Structure<GH_Spec_DsResultsSensor> saResults;
-            if (!DA.GetDataTree(IN_PARAM_SENSOR_RESULTS, out saResults))
+            Grasshopper.Kernel.Data.GH_Structure<GH_Spec_DsResultsSensor> sensorResults;
+            if (!DA.GetDataTree(IN_PARAM_SENSOR_RESULTS, out sensorResults))
                 return;
 
-            Grasshopper.DataTree<Grasshopper.Kernel.Types.GH_Number> tHours = new Grasshopper.DataTree<Grasshopper.Kernel.Types.GH_Number>();
-            for (int i = 0; i < saResults.Paths.Count; i += 1)
+            Grasshopper.DataTree<Grasshopper.Kernel.Types.GH_Number> hoursTree = new Grasshopper.DataTree<Grasshopper.Kernel.Types.GH_Number>();
+            for (int i = 0; i < sensorResults.Paths.Count; i += 1)
             {
-                Grasshopper.Kernel.Data.GH_Path path = saResults.Paths[i];
-                tHours.EnsurePath(path);
-                List<GH_Spec_DsResultsSensor> lResults = saResults.Branches[i];
-                for (int j = 0; j < lResults.Count; j += 1)
+                Grasshopper.Kernel.Data.GH_Path path = sensorResults.Paths[i];
+                hoursTree.EnsurePath(path);
+                List<GH_Spec_DsResultsSensor> branchResults = sensorResults.Branches[i];
+                for (int j = 0; j < branchResults.Count; j += 1)
                 {
-                    GH_Spec_DsResultsSensor Result = lResults[j];
-                    if (Result == null)
-                    { AddRuntimeMessage(GH_RuntimeMessageLevel.Error, "Found null DS Sensor Results."); tHours.Add(null, path); continue; }
-                    double hours = (double)Result.Sensor.millis / 1000.0 / 60.0 / 60.0;
-                    tHours.Add(new Grasshopper.Kernel.Types.GH_Number(hours), path);
+                    GH_Spec_DsResultsSensor result = branchResults[j];
+                    if (result == null)
+                    { AddRuntimeMessage(GH_RuntimeMessageLevel.Error, "Found null DS Sensor Results."); hoursTree.Add(null, path); continue; }
+                    double hours = (double)result.Sensor.millis / 1000.0 / 60.0 / 60.0;
+                    hoursTree.Add(new Grasshopper.Kernel.Types.GH_Number(hours), path);
                 }
             }
 
-            DA.SetDataTree(OUT_PARAM_HOURS, tHours);
+            DA.SetDataTree(OUT_PARAM_HOURS, hoursTree);
         }
         #endregion
     }

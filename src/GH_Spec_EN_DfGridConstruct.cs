@@ -114,9 +114,8 @@ namespace Ultralight
             if (!DA.GetData(IN_PARAM_DIMENSION_THRESHOLD, ref fDimensionThreshold))
             { AddRuntimeMessage(GH_RuntimeMessageLevel.Warning, "Failed to collect Dimension Threshold."); return; }
             if (fDimensionThreshold < 0) { AddRuntimeMessage(GH_RuntimeMessageLevel.Error, $"The dimension threshold must be non-negative."); return; }
-            float iDimensionThreshold = (float)fDimensionThreshold;
 
-            bool bClosed = false;
+            bool wereLinesOpen = false;
             Polyline plBounds = new Polyline();
             foreach (Curve curve in lcBounds) 
             {
@@ -125,23 +124,22 @@ namespace Ultralight
                 if (!pl.IsClosed)
                 {
                     pl.Add(pl[0]);
-                    bClosed = true;
+                    wereLinesOpen = true;
                 }
                 plBounds.AddRange(pl);
             }
-            if (bClosed)
+            if (wereLinesOpen)
                 AddRuntimeMessage(GH_RuntimeMessageLevel.Warning, "Some input Boundary Polylines were open, and so were closed at runtime.");
             #endregion
 
             #region Check that the boundary polygons form a single horizontal plane and populate the C-API format
-            double min, max;
+            double minZ, maxZ;
             {
                 var bbox = plBounds.BoundingBox;
-                min = bbox.Max.Z;
-                bbox = plBounds.BoundingBox;
-                max = bbox.Min.Z;
+                maxZ = bbox.Max.Z;
+                minZ = bbox.Min.Z;
             }
-            if (min - max > 0.001)
+            if (maxZ - minZ > Config.PlanarityThreshold)
             { AddRuntimeMessage(GH_RuntimeMessageLevel.Error, "The Boundary Polylines are not on a horizontal plane."); return; }
 
             var bounds = new Vec2[plBounds.Count];
@@ -156,7 +154,7 @@ namespace Ultralight
             #endregion
 
             #region Call the creation routine and check for any errors
-            UIntPtr gridHandleCount = UIntPtr.Zero;
+            UIntPtr sensorCount = UIntPtr.Zero;
             const int errStrCapacity = 8192;
             byte[] errStr = new byte[errStrCapacity];
 
@@ -167,7 +165,7 @@ namespace Ultralight
                 var gridCellDimensions = new Vec2();
 
                 UltralightDfGridCreateStatus r = 
-                    UltralightBindings.ultralight_df_grid_create(&gridHandle, &gridCellDimensions, &gridHandleCount, pBounds, (UIntPtr)bounds.Length, (Single)fDistanceThreshold, (Single)fDensityFactor, (Single)fOrientation, (Single)iDimensionThreshold, pErrStr, (UIntPtr)errStr.Length);
+                    UltralightBindings.ultralight_df_grid_create(&gridHandle, &gridCellDimensions, &sensorCount, pBounds, (UIntPtr)bounds.Length, (Single)fDistanceThreshold, (Single)fDensityFactor, (Single)fOrientation, (Single)fDimensionThreshold, pErrStr, (UIntPtr)errStr.Length);
                 if (r == UltralightDfGridCreateStatus.ErrGrid)
                 {
                     AddRuntimeMessage(GH_RuntimeMessageLevel.Error, "Error creating the grid - make sure the boundaries are of non-zero area."); return;
@@ -182,13 +180,13 @@ namespace Ultralight
                 #endregion
 
                 #region Receive the data array
-                var gridHandles = new Vec2[gridHandleCount.ToUInt64()];
+                var sensorsBuffer = new Vec2[sensorCount.ToUInt64()];
                 bool failed = false;
-                if (gridHandleCount.ToUInt64() > 0)
+                if (sensorCount.ToUInt64() > 0)
                 {
-                    fixed (Vec2* pGridHandles = gridHandles)
+                    fixed (Vec2* pSensors = sensorsBuffer)
                     {
-                        if (UltralightBindings.ultralight_df_grid_move_data(gridHandle, pGridHandles, gridHandleCount, pErrStr, (UIntPtr)errStr.Length) != UltralightDfGridMoveDataStatus.Ok)
+                        if (UltralightBindings.ultralight_df_grid_move_data(gridHandle, pSensors, sensorCount, pErrStr, (UIntPtr)errStr.Length) != UltralightDfGridMoveDataStatus.Ok)
                         {
                             AddRuntimeMessage(GH_RuntimeMessageLevel.Error, "Internal error! (See Rhino command line for detailed message)");
                             Rhino.RhinoApp.WriteLine(System.Text.Encoding.UTF8.GetString(errStr));
@@ -211,10 +209,10 @@ namespace Ultralight
                     return;
                 #endregion
 
-                #region Output the gridHandles
-                List<Rhino.Geometry.Point3d> gridHandlePoints = new List<Rhino.Geometry.Point3d>();
-                foreach (Vec2 handle in gridHandles) 
-                    gridHandlePoints.Add(new Rhino.Geometry.Point3d(handle.x, handle.y, plBounds.BoundingBox.Min.Z));
+                #region Output the sensor positions
+                List<Rhino.Geometry.Point3d> sensorPositions = new List<Rhino.Geometry.Point3d>();
+                foreach (Vec2 sensor in sensorsBuffer) 
+                    sensorPositions.Add(new Rhino.Geometry.Point3d(sensor.x, sensor.y, plBounds.BoundingBox.Min.Z));
                 #endregion
 
                 #region Output the cells
@@ -222,18 +220,18 @@ namespace Ultralight
                 double centreX = 0, centreY = 0;
                 var pl = new Plane(new Point3d(centreX, centreY, plBounds.BoundingBox.Min.Z), Vector3d.ZAxis);
                 List<Rhino.Geometry.Rectangle3d> cells = new List<Rhino.Geometry.Rectangle3d>();
-                foreach (Rhino.Geometry.Point3d handle in gridHandlePoints)
+                foreach (Rhino.Geometry.Point3d sensorPosition in sensorPositions)
                 {
-                    Rhino.Geometry.Point3d p = handle - diagonal;
-                    Rhino.Geometry.Point3d q = handle + diagonal;
-                    Rhino.Geometry.Transform xform = Rhino.Geometry.Transform.Rotation(fOrientation, handle);
+                    Rhino.Geometry.Point3d p = sensorPosition - diagonal;
+                    Rhino.Geometry.Point3d q = sensorPosition + diagonal;
+                    Rhino.Geometry.Transform xform = Rhino.Geometry.Transform.Rotation(fOrientation, sensorPosition);
                     Rhino.Geometry.Rectangle3d cell = new Rhino.Geometry.Rectangle3d(pl, p, q);
                     cell.Transform(xform);
                     cells.Add(cell);
                 }
                 #endregion
 
-                DA.SetDataList(OUT_PARAM_SENSOR_POSITIONS, gridHandlePoints);
+                DA.SetDataList(OUT_PARAM_SENSOR_POSITIONS, sensorPositions);
                 DA.SetDataList(OUT_PARAM_GRID_CELLS, cells);
             }
         }

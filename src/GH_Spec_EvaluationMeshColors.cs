@@ -6,7 +6,6 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using System.Linq;
 using Rhino.Geometry;
-using Ultralight;
 
 namespace Ultralight
 {
@@ -169,7 +168,7 @@ namespace Ultralight
                     float newB = b0 + (b1 - b0) * ratio;
 
                     // yielding sRGB bytes
-                    var (rr, gg, bb) = Ultralight.GH_Spec_EvaluationMeshColors.LinearToSrgbBytes(newR, newG, newB);
+                    var (rr, gg, bb) = LinearToSrgbBytes(newR, newG, newB);
 
                     // For 8-bit sRGB color space conversion values may typically map to a single byte value.
                     Color newColor = Color.FromArgb(rr, gg, bb);
@@ -217,22 +216,22 @@ namespace Ultralight
 
             // convert meshes that would be empty to GH_Mesh with null
 
-            List<GH_Mesh> ghMesh = new List<GH_Mesh>(meshes.Count);
+            List<GH_Mesh> ghMeshes = new List<GH_Mesh>(meshes.Count);
             foreach (Mesh item in meshes)
             {
                 if (item.Faces.Count > 0)
                 {
-                    ghMesh.Add(new GH_Mesh(item));
+                    ghMeshes.Add(new GH_Mesh(item));
                 }
                 else
                 {
-                    ghMesh.Add(new GH_Mesh());
+                    ghMeshes.Add(new GH_Mesh());
                 }
             }
 
             // convert results to GH_Mesh and set output data
 
-            DA.SetDataList(PARAM_OUT_MESH, ghMesh);
+            DA.SetDataList(PARAM_OUT_MESH, ghMeshes);
         }
 
         #region sRGB conversion from Github Copilot.

@@ -206,10 +206,10 @@ namespace Ultralight
                             geometryMesh.Append(tempMesh);
                         }
                     }
-                    else if (geometry.CastTo(out Brep neasdBrep))
+                    else if (geometry.CastTo(out Brep castBrep))
                     {
                         // Convert brep to rhino surface mesh
-                        foreach (var tempMesh in Mesh.CreateFromBrep(neasdBrep, mp))
+                        foreach (var tempMesh in Mesh.CreateFromBrep(castBrep, mp))
                         {
                             geometryMesh.Append(tempMesh);
                         }
@@ -233,8 +233,8 @@ namespace Ultralight
                     int faces = geometryMesh.Faces.Count;
                     Mesh evMesh = new();
                     Mesh remainingMesh = new();
-                    var _sensors = new List<GH_Point>(faces);
-                    var _normals = new List<GH_Vector>(faces);
+                    var faceSensors = new List<GH_Point>(faces);
+                    var faceNormals = new List<GH_Vector>(faces);
 
                     for (int i = 0; i < faces; i++)
                     {
@@ -248,8 +248,8 @@ namespace Ultralight
                             if (elevationAngleThreshold >= Math.PI / 2)
                             {
                                 CopyFace(evMesh, geometryMesh, geometryMesh.Faces[i]);
-                                _sensors.Add(new(sensor));
-                                _normals.Add(new(normal));
+                                faceSensors.Add(new(sensor));
+                                faceNormals.Add(new(normal));
                             }
                             else
                             {
@@ -271,8 +271,8 @@ namespace Ultralight
                             {
                                 // No lots to check against.
                                 CopyFace(evMesh, geometryMesh, geometryMesh.Faces[i]);
-                                _sensors.Add(new(sensor));
-                                _normals.Add(new(normal));
+                                faceSensors.Add(new(sensor));
+                                faceNormals.Add(new(normal));
                             }
                             else
                             {
@@ -325,8 +325,8 @@ namespace Ultralight
                                 if (faceSkyVisibility)
                                 {
                                     CopyFace(evMesh, geometryMesh, geometryMesh.Faces[i]);
-                                    _sensors.Add(new(sensor));
-                                    _normals.Add(new(normal));
+                                    faceSensors.Add(new(sensor));
+                                    faceNormals.Add(new(normal));
                                 }
                                 else
                                 {
@@ -344,15 +344,14 @@ namespace Ultralight
                         Path = path,
                         EvaluationMesh = evGh,
                         RemainingMesh = remainingGh,
-                        Sensors = _sensors,
-                        Normals = _normals,
+                        Sensors = faceSensors,
+                        Normals = faceNormals,
                         Successful = true,
                     };
                 }));
             }
             // Wait for tasks to finish
-            var tasksArray = tasks.ToArray();
-            Task.WaitAll(tasksArray);
+            Task.WaitAll(tasks.ToArray());
 
             foreach (var task in tasks)
             {

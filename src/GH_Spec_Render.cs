@@ -187,7 +187,7 @@ namespace Ultralight
                     var result = UltralightBindings.ultralight_compute_camera_image(
                         scene.Handle, materialsPtr, (UIntPtr)scene.Materials.Length, &camera, imagePtr,
                         (ushort)width, (ushort)height, (ushort)raysPerPixel, (ushort)rayBounceCount,
-                        (SkyType)(byte)skyTypeInt, errorPtr, (UIntPtr)error.Length);
+                        (SkyType)skyTypeInt, errorPtr, (UIntPtr)error.Length);
                     if ((uint)result != 0u)
                     {
                         AddRuntimeMessage(GH_RuntimeMessageLevel.Error, "Internal error! (See Rhino command line for detailed message)");

@@ -79,34 +79,34 @@ namespace Ultralight
         {
             writer.SetInt32("ImageWidth", Convert.ToInt32(this.ImageWidth));
             writer.SetInt32("ImageHeight", Convert.ToInt32(this.ImageHeight));
-            byte[] array = new byte[this.Image.Length * 4];
+            byte[] bytes = new byte[this.Image.Length * 4];
             try
             {
-                Buffer.BlockCopy(this.Image, 0, array, 0, array.Length);
+                Buffer.BlockCopy(this.Image, 0, bytes, 0, bytes.Length);
             }
             catch
             {
                 return false;
             }
-            writer.SetByteArray("Image", array);
+            writer.SetByteArray("Image", bytes);
             return true;
         }
         public bool Read(GH_IReader reader)
         {
-            int value = 0;
-            if (!reader.TryGetInt32("ImageWidth", ref value))
+            int width = 0;
+            if (!reader.TryGetInt32("ImageWidth", ref width))
             {
                 return false;
             }
-            int value2 = 0;
-            if (!reader.TryGetInt32("ImageHeight", ref value2))
+            int height = 0;
+            if (!reader.TryGetInt32("ImageHeight", ref height))
             {
                 return false;
             }
             try
             {
-                this.ImageWidth = Convert.ToUInt16(value);
-                this.ImageHeight = Convert.ToUInt16(value2);
+                this.ImageWidth = Convert.ToUInt16(width);
+                this.ImageHeight = Convert.ToUInt16(height);
             }
             catch
             {
@@ -116,11 +116,11 @@ namespace Ultralight
             {
                 return false;
             }
-            byte[] array = reader.GetByteArray("Image");
-            this.Image = new uint[array.Length / 4];
+            byte[] bytes = reader.GetByteArray("Image");
+            this.Image = new uint[bytes.Length / 4];
             try
             {
-                Buffer.BlockCopy(array, 0, this.Image, 0, array.Length);
+                Buffer.BlockCopy(bytes, 0, this.Image, 0, bytes.Length);
             }
             catch
             {

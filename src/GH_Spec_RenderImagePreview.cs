@@ -106,10 +106,10 @@ namespace Ultralight
                     return;
                 }
 
-                System.Drawing.Rectangle rec0 = GH_Convert.ToRectangle(Bounds);
-                rec0.Width = Math.Max(rec0.Width, cameraImage._preview.Width) + Padding * 2;
-                rec0.Height = Math.Max(rec0.Height, cameraImage._preview.Height) + Padding * 2;
-                Bounds = rec0;
+                System.Drawing.Rectangle bounds = GH_Convert.ToRectangle(Bounds);
+                bounds.Width = Math.Max(bounds.Width, cameraImage._preview.Width) + Padding * 2;
+                bounds.Height = Math.Max(bounds.Height, cameraImage._preview.Height) + Padding * 2;
+                Bounds = bounds;
             }
 
             protected override void Render(GH_Canvas canvas, Graphics graphics, GH_CanvasChannel channel)

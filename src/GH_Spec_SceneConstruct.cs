@@ -104,7 +104,7 @@ namespace Ultralight
                     triangles[trianglesCursor].v2.x = v2.X;
                     triangles[trianglesCursor].v2.y = v2.Y;
                     triangles[trianglesCursor].v2.z = v2.Z;
-                    triangles[trianglesCursor].material_index = (uint)materialIndex;
+                    triangles[trianglesCursor].material_index = materialIndex;
                     ++trianglesCursor;
                 }
             }
