@@ -212,13 +212,13 @@ namespace Ultralight
                 #region Output the sensor positions
                 List<Rhino.Geometry.Point3d> sensorPositions = new List<Rhino.Geometry.Point3d>();
                 foreach (Vec2 sensor in sensorsBuffer) 
-                    sensorPositions.Add(new Rhino.Geometry.Point3d(sensor.x, sensor.y, plBounds.BoundingBox.Min.Z));
+                    sensorPositions.Add(new Rhino.Geometry.Point3d(sensor.x, sensor.y, minZ));
                 #endregion
 
                 #region Output the cells
                 Vector3d diagonal = new Vector3d(gridCellDimensions.x, gridCellDimensions.y, 0) * 0.5f;
                 double centreX = 0, centreY = 0;
-                var pl = new Plane(new Point3d(centreX, centreY, plBounds.BoundingBox.Min.Z), Vector3d.ZAxis);
+                var pl = new Plane(new Point3d(centreX, centreY, minZ), Vector3d.ZAxis);
                 List<Rhino.Geometry.Rectangle3d> cells = new List<Rhino.Geometry.Rectangle3d>();
                 foreach (Rhino.Geometry.Point3d sensorPosition in sensorPositions)
                 {
