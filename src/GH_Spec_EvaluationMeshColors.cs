@@ -540,9 +540,9 @@ namespace Ultralight
         public static (byte, byte, byte) LinearToSrgbBytes(float r, float g, float b)
         {
             return (
-                    (byte)(LinearToSrgbFloat(r) * 255f),
-                    (byte)(LinearToSrgbFloat(g) * 255f),
-                    (byte)(LinearToSrgbFloat(b) * 255f)
+                    (byte)Math.Round(LinearToSrgbFloat(r) * 255f),
+                    (byte)Math.Round(LinearToSrgbFloat(g) * 255f),
+                    (byte)Math.Round(LinearToSrgbFloat(b) * 255f)
                 );
         }
 

@@ -46,6 +46,7 @@ namespace Ultralight
             if (Params.Input[IN_PARAM_CAMERA_IMAGE].VolatileData.IsEmpty)
             {
                 base.CollectData();
+                _preview?.Dispose();
                 _preview = null;
             }
         }
@@ -69,6 +70,7 @@ namespace Ultralight
                 return;
             }
 
+            _preview?.Dispose();
             _preview = new System.Drawing.Bitmap(cameraImage.ImageWidth, cameraImage.ImageHeight);
             for (int y = 0; y < cameraImage.ImageHeight; y++)
             {

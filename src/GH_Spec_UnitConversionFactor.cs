@@ -89,7 +89,7 @@ namespace Ultralight
                 return;
             }
 
-            if (!Enum.IsDefined(typeof(UnitSystem), (byte)targetUnits))
+            if (targetUnits != (byte)targetUnits || !Enum.IsDefined(typeof(UnitSystem), (byte)targetUnits))
             {
                 AddRuntimeMessage(GH_RuntimeMessageLevel.Error, "Invalid target units value.");
                 return;

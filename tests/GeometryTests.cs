@@ -149,9 +149,11 @@ namespace Ultralight.Tests
             var drawn = canvas.Surface.GetPixel((int)attributes.Bounds.X + 2 + 8, (int)attributes.Bounds.Y + 2 + 2);
             Assert.Equal(Grey(image, 8, 2), drawn.R);
 
-            // When its input goes, the preview clears.
+            // When its input goes, the preview clears and lets the image go.
+            var shown = (Bitmap)typeof(GH_Spec_RenderImagePreview).GetField("_preview", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(preview);
             preview.Params.Input[0].Sources.Clear();
             preview.ExpireSolution(true);
+            Assert.Throws<ArgumentException>(() => shown.Width);
             attributes.PerformLayout();
             Assert.Equal(20, attributes.Bounds.Height);
             Assert.Equal("Input parameter Img failed to collect data", preview.Warnings().Single());
@@ -245,7 +247,7 @@ namespace Ultralight.Tests
             var meshes = meshColours.Out<GH_Mesh>(0).Select(m => m.Value).ToList();
             Assert.Equal(new[] { 2, 1 }, meshes.Select(m => m.Faces.Count));
             void Near(Color expected, Color actual) => Assert.True(Math.Abs(expected.R - actual.R) <= 1 && Math.Abs(expected.G - actual.G) <= 1 && Math.Abs(expected.B - actual.B) <= 1, $"{actual} should be {expected}");
-            Near(Color.FromArgb(255, 0, 0), meshes[0].VertexColors[0]);
+            Assert.Equal(Color.FromArgb(255, 0, 0), meshes[0].VertexColors[0]);
             Near(Color.FromArgb(187, 0, 187), meshes[0].VertexColors[3]);
             Near(Color.FromArgb(0, 187, 187), meshes[1].VertexColors[0]);
 
@@ -307,13 +309,16 @@ namespace Ultralight.Tests
             deaf.Set(1, false);
             var wrong = new GH_Spec_UnitConversionFactor();
             wrong.Set(0, 99);
-            Host.Solve(listening, deaf, wrong);
+            var wrapped = new GH_Spec_UnitConversionFactor();
+            wrapped.Set(0, 256 + (int)UnitSystem.Millimeters);
+            Host.Solve(listening, deaf, wrong, wrapped);
             try
             {
                 Assert.Equal(1.0, listening.Numbers(0).Single());
                 Assert.Equal("Meters", listening.Out<GH_String>(1).Single().Value);
                 Assert.Equal(1000.0, deaf.Numbers(0).Single(), 9);
                 Assert.Equal("Invalid target units value.", wrong.Errors().Single());
+                Assert.Equal("Invalid target units value.", wrapped.Errors().Single());
 
                 RhinoDoc.ActiveDoc.ModelUnitSystem = UnitSystem.Feet;
                 Assert.Equal(0.3048, listening.Numbers(0).Single(), 9);
