@@ -252,7 +252,7 @@ namespace Ultralight
 
                 // Try convert to mesh
                 GH_Mesh ghMesh = new GH_Mesh();
-                if (ghMesh.CastFrom(geometry) || geometry.CastTo(out ghMesh))
+                if (ghMesh.CastFrom(geometry) || (geometry != null && geometry.CastTo(out ghMesh)))
                 {
                     // Mesh resulted in error
                     if (ghMesh is null || !ghMesh.IsValid)
@@ -262,7 +262,7 @@ namespace Ultralight
                     }
 
                     // No exception
-                    var mesh = ghMesh.Value;
+                    var mesh = ghMesh.Value.DuplicateMesh();
                     if(mesh.Faces.Count != mesh.Faces.TriangleCount)
                     {
                         // MeshFaces is not a triangle mesh

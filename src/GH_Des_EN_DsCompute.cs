@@ -82,7 +82,7 @@ public class GH_Des_EN_DsCompute : GH_Component
         {
             string options = "";
             for (int i = 0; i < CountryNames.Length; ++i) { options += $"{i} = {CountryNames[i]}\n"; }
-            options.TrimEnd('\n');
+            options = options.TrimEnd('\n');
             pManager.AddIntegerParameter("Country Index", "Country", $"Index of the country where the evaluated project is located [0 to {Enum.GetValues(typeof(Country)).Length - 1}].\nUse right click to select from list.\n\n" + options, GH_ParamAccess.item, (int)Country.Germany);
             var input = pManager[IN_PARAM_COUNTRY_INDEX] as Param_Integer;
             for (int i = 0; i < CountryNames.Length; ++i) { input.AddNamedValue(CountryNames[i], i); }
@@ -202,10 +202,10 @@ public class GH_Des_EN_DsCompute : GH_Component
             }
 
             var mesh = new GH_Mesh();
-            if (mesh.CastFrom(geo) || geo.CastTo(out mesh))
+            if (mesh.CastFrom(geo) || (geo != null && geo.CastTo(out mesh)))
             {
                 if (mesh != null && mesh.IsValid) {
-                    var trimesh = mesh.Value;
+                    var trimesh = mesh.Value.DuplicateMesh();
                     if (trimesh.Faces.Count != trimesh.Faces.TriangleCount &&
                         !trimesh.Faces.ConvertQuadsToTriangles())
                     {

@@ -216,6 +216,7 @@ namespace Ultralight.Tests
                 var param = (Param_Integer)component.Params.Input[3];
                 Assert.Equal(names, param.NamedValues.Select(v => v.Name));
                 Assert.Equal(26, param.PersistentData.Single().Value);
+                Assert.EndsWith($"32 = {names[32]}", param.Description);
             }
         }
     }

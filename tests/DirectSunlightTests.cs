@@ -34,7 +34,7 @@ namespace Ultralight.Tests
         {
             var ds = new GH_Des_EN_DsCompute();
             var glass = new GH_SceneGeometry(Host.Quad(18, -1, 0, 22, -1, 3), new Material { ty = MaterialType.Transparent, p0 = 0.9f });
-            ds.Set(0, Brep.CreateFromBox(new BoundingBox(new Point3d(18, -3, 0), new Point3d(22, -2, 6))), Host.Quad(35, 5, 0, 45, 5, 10), DaylightFactorTests.Opaque(Host.Quad(-5, 3, 0, 5, 3, 10)), glass);
+            ds.Set(0, Brep.CreateFromBox(new BoundingBox(new Point3d(18, -3, 0), new Point3d(22, -2, 6))), Host.Quad(35, 5, 0, 45, 5, 10), DaylightFactorTests.Opaque(Host.Quad(-5, 3, 0, 5, 3, 10)), glass, null);
             ds.Set(1, SolvedApartment(new Point3d(0, 0, 1.2), new Vector3d(0, -1, 0)), SolvedApartment(new Point3d(20, 0, 1.2), new Vector3d(0, -1, 0)), SolvedApartment(new Point3d(40, 0, 1.2), new Vector3d(0, 1, 0)));
             Host.Solve(ds);
 
@@ -46,7 +46,8 @@ namespace Ultralight.Tests
             Assert.Equal(0, results[2].ApartmentHours);
             Assert.Equal(SatisfactionLevel.Insufficient, results[2].ApartmentSatisfactionLevel);
             Assert.Equal(new[] { 21, 3, 2019 }, new int[] { results[0].Day, results[0].Month, results[0].Year });
-            Assert.Equal("Only opaque Scene Geometry is supported. Skipped 1 non-opaque Scene Geometries.", ds.Warnings().Single());
+            Assert.Equal(new[] { "Only opaque Scene Geometry is supported. Skipped 1 non-opaque Scene Geometries.", "Skipped 1 unsupported geometries." }, ds.Warnings());
+            Assert.True(ds.Params.Input[0].VolatileData.AllData(false).OfType<GH_Mesh>().Single().Value.Faces[0].IsQuad);
             Assert.Contains(ds.Remarks(), r => r.StartsWith("Running in trial evaluation. Limit is 5 sensors, your scene contains 3."));
         }
 
@@ -103,10 +104,13 @@ namespace Ultralight.Tests
             Assert.Equal("Input too large. Trial evaluation limit is 1 sensor, your scene contains 2. Please enter license key by right-clicking this component.", point.Errors().Single());
 
             var open = new GH_Des_DsComputePoint();
+            open.Set(0, Host.Quad(-1, -1, -3, 1, 1, -3), null);
             open.Set(1, new Point3d(10, 0, 1));
             Host.Solve(open);
             Assert.InRange(open.Numbers(0).Single(), 11.5, 12.5);
             Assert.Empty(open.Errors());
+            Assert.Equal("Skipped 1 unsupported geometries.", open.Warnings().Single());
+            Assert.True(open.Params.Input[0].VolatileData.AllData(false).OfType<GH_Mesh>().Single().Value.Faces[0].IsQuad);
         }
     }
 }

@@ -194,6 +194,8 @@ namespace Rhino.Geometry
             return mesh;
         }
 
+        public Mesh DuplicateMesh() => (Mesh)Duplicate();
+
         // Merges vertices that share a position; the angle tolerance (radians) of pi merges all of them.
         public bool Weld(double angleToleranceRadians)
         {
