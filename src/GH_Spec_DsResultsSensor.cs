@@ -120,7 +120,7 @@ namespace Ultralight
         {
             double hoursExact = this.Sensor.millis / 1000.0 / 60.0 / 60.0;
             double hours = Math.Floor(hoursExact);
-            double minutes = Math.Round(60.0 * (hoursExact - hours));
+            double minutes = Math.Floor(60.0 * (hoursExact - hours));
             return string.Format("DS Sensor results: {0}h {1}m of Direct Sunlight, satisfaction level {2}.", hours, minutes, this.Sensor.satisfaction_level);
         }
         public bool Write(GH_IO.Serialization.GH_IWriter writer)

@@ -115,7 +115,7 @@ namespace Ultralight
 
                 int index = 0;
 
-                foreach (var obj in VolatileData.AllData(false).Concat( PersistentData ))
+                foreach (var obj in VolatileData.AllData(false))
                 {
 
                     if( !(obj is GH_Spec_DsResultsSensor sensorResult) )

@@ -205,6 +205,8 @@ namespace Ultralight.Tests
             var blended = max.Out<GH_Spec_DsResultsSensor>(0)[0];
             Assert.Equal(1.5f, blended.Sensor.position.x);
             Assert.Equal(SatisfactionLevel.High, blended.Sensor.satisfaction_level);
+            blended.Sensor.millis = 2 * 3600000 - 5000;
+            Assert.StartsWith("DS Sensor results: 1h 59m of Direct Sunlight", blended.ToString());
 
             var masked = SensorHours(mask);
             var sampled = sample.Numbers(0);

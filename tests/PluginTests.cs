@@ -210,11 +210,17 @@ namespace Ultralight.Tests
             var drawnMesh = (Mesh)pipelineDisplay.Drawn.Last();
             Assert.Equal(fans.Sum(f => f.PreviewMeshes.Lit.Faces.Count + f.PreviewMeshes.Shaded.Faces.Count), drawnMesh.Faces.Count);
             Assert.Equal(drawnMesh.Vertices.Count, drawnMesh.VertexColors.Count);
+            var stored = new GH_Des_EN_DsResultsWindowParameter();
+            stored.SetPersistentData(fans.ToArray());
+            stored.CollectData();
+            stored.DrawViewportMeshes(args);
+            Assert.Equal(drawnMesh.Faces.Count, ((Mesh)pipelineDisplay.Drawn.Last()).Faces.Count);
             var box = windows.ClippingBox;
             Assert.True(box.Min.X < 0 && box.Max.X > 10 && box.Max.Z > 1.2 + 0.5);
 
             var sensors = new GH_Spec_DsResultsSensorParameter();
-            sensors.AddVolatileData(new Grasshopper.Kernel.Data.GH_Path(0), 0, fans[2]);
+            sensors.SetPersistentData(fans[2]);
+            sensors.CollectData();
             sensors.DrawViewportMeshes(args);
             Assert.Equal(fans[2].PreviewMeshes.Lit.Faces.Count + fans[2].PreviewMeshes.Shaded.Faces.Count, ((Mesh)pipelineDisplay.Drawn.Last()).Faces.Count);
 
