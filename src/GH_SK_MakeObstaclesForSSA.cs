@@ -172,6 +172,13 @@ namespace Ultralight
                 {
                     var meshes = Mesh.CreateFromBrep(brep, MeshingParameters.Minimal);
 
+                    if (meshes == null || meshes.Length == 0)
+                    {
+                        AddRuntimeMessage(GH_RuntimeMessageLevel.Error, "Failed to create mesh from Brep.");
+
+                        return;
+                    }
+
                     foreach (var mesh in meshes)
                     {
                         mesh.Faces.ConvertQuadsToTriangles();

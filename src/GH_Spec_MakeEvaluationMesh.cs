@@ -182,7 +182,12 @@ namespace Ultralight
                     if (geometry is GH_Brep brep)
                     {
                         // Convert brep to rhino surface mesh
-                        foreach (var tempMesh in Mesh.CreateFromBrep(brep.Value, mp))
+                        var brepMeshes = Mesh.CreateFromBrep(brep.Value, mp);
+                        if (brepMeshes is null)
+                        {
+                            return new EvaluationData { Path = path, Successful = false };
+                        }
+                        foreach (var tempMesh in brepMeshes)
                         {
                             geometryMesh.Append(tempMesh);
                         }
@@ -201,7 +206,12 @@ namespace Ultralight
                     else if (GH_Convert.ToBrep(geometry, ref geometryBrep, GH_Conversion.Both))
                     {
                         // Convert to brep and then to mesh
-                        foreach (var tempMesh in Mesh.CreateFromBrep(geometryBrep, mp))
+                        var brepMeshes = Mesh.CreateFromBrep(geometryBrep, mp);
+                        if (brepMeshes is null)
+                        {
+                            return new EvaluationData { Path = path, Successful = false };
+                        }
+                        foreach (var tempMesh in brepMeshes)
                         {
                             geometryMesh.Append(tempMesh);
                         }
@@ -209,7 +219,12 @@ namespace Ultralight
                     else if (geometry.CastTo(out Brep castBrep))
                     {
                         // Convert brep to rhino surface mesh
-                        foreach (var tempMesh in Mesh.CreateFromBrep(castBrep, mp))
+                        var brepMeshes = Mesh.CreateFromBrep(castBrep, mp);
+                        if (brepMeshes is null)
+                        {
+                            return new EvaluationData { Path = path, Successful = false };
+                        }
+                        foreach (var tempMesh in brepMeshes)
                         {
                             geometryMesh.Append(tempMesh);
                         }
