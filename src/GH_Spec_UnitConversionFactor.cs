@@ -124,6 +124,21 @@ namespace Ultralight
             DA.SetData(PARAM_OUT_UNIT_NAME, unitName);
         }
 
+        public override void RemovedFromDocument(GH_Document document)
+        {
+            UnsubscribeFromEvents();
+            base.RemovedFromDocument(document);
+        }
+
+        public override void DocumentContextChanged(GH_Document document, GH_DocumentContext context)
+        {
+            if (context == GH_DocumentContext.Close)
+            {
+                UnsubscribeFromEvents();
+            }
+            base.DocumentContextChanged(document, context);
+        }
+
         private void SubscribeToEvents(RhinoDoc doc)
         {
             if (doc == null) return;

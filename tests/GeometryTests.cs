@@ -311,7 +311,7 @@ namespace Ultralight.Tests
             wrong.Set(0, 99);
             var wrapped = new GH_Spec_UnitConversionFactor();
             wrapped.Set(0, 256 + (int)UnitSystem.Millimeters);
-            Host.Solve(listening, deaf, wrong, wrapped);
+            var doc = Host.Solve(listening, deaf, wrong, wrapped);
             try
             {
                 Assert.Equal(1.0, listening.Numbers(0).Single());
@@ -324,6 +324,11 @@ namespace Ultralight.Tests
                 Assert.Equal(0.3048, listening.Numbers(0).Single(), 9);
                 Assert.Equal("Feet", listening.Out<GH_String>(1).Single().Value);
                 Assert.Equal(1000.0, deaf.Numbers(0).Single(), 9);
+
+                // Deleted, it no longer listens.
+                doc.RemoveObject(listening, false);
+                var handlers = (Delegate)typeof(RhinoDoc).GetField(nameof(RhinoDoc.DocumentPropertiesChanged), System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null);
+                Assert.DoesNotContain(listening, handlers?.GetInvocationList().Select(h => h.Target) ?? new object[0]);
             }
             finally
             {

@@ -36,6 +36,15 @@ namespace Grasshopper.Kernel
         Error = 20,
     }
 
+    public enum GH_DocumentContext
+    {
+        None,
+        Loaded,
+        Unloaded,
+        Open,
+        Close,
+    }
+
     [Flags]
     public enum GH_Exposure
     {
@@ -81,6 +90,14 @@ namespace Grasshopper.Kernel
         public Bitmap Icon_24x24 => Icon;
 
         public virtual GH_Document OnPingDocument() => Document;
+
+        public virtual void RemovedFromDocument(GH_Document document)
+        {
+        }
+
+        public virtual void DocumentContextChanged(GH_Document document, GH_DocumentContext context)
+        {
+        }
 
         // Objects whose results this one reads.
         internal abstract IEnumerable<GH_DocumentObject> Upstream { get; }
@@ -442,6 +459,17 @@ namespace Grasshopper.Kernel
             obj.Document = this;
             obj.Expired = true;
             Objects.Add(obj);
+            if (update)
+                NewSolution(false);
+            return true;
+        }
+
+        public bool RemoveObject(GH_DocumentObject obj, bool update)
+        {
+            if (!Objects.Remove(obj))
+                return false;
+            obj.RemovedFromDocument(this);
+            obj.Document = null;
             if (update)
                 NewSolution(false);
             return true;
