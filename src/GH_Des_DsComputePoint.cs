@@ -262,10 +262,11 @@ namespace Ultralight
                     }
 
                     // No exception
-                    var mesh = ghMesh.Value.DuplicateMesh();
+                    var mesh = ghMesh.Value;
                     if(mesh.Faces.Count != mesh.Faces.TriangleCount)
                     {
-                        // MeshFaces is not a triangle mesh
+                        // MeshFaces is not a triangle mesh; triangulate a copy, the upstream mesh stays as it is
+                        mesh = mesh.DuplicateMesh();
                         if(!mesh.Faces.ConvertQuadsToTriangles())
                         {
                             AddRuntimeMessage(GH_RuntimeMessageLevel.Error, $"Mesh triangulation failed.");

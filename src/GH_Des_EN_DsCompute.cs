@@ -205,12 +205,16 @@ public class GH_Des_EN_DsCompute : GH_Component
             if (mesh.CastFrom(geo) || (geo != null && geo.CastTo(out mesh)))
             {
                 if (mesh != null && mesh.IsValid) {
-                    var trimesh = mesh.Value.DuplicateMesh();
-                    if (trimesh.Faces.Count != trimesh.Faces.TriangleCount &&
-                        !trimesh.Faces.ConvertQuadsToTriangles())
+                    var trimesh = mesh.Value;
+                    if (trimesh.Faces.Count != trimesh.Faces.TriangleCount)
                     {
-                        AddRuntimeMessage(GH_RuntimeMessageLevel.Error, $"Mesh triangulation failed.");
-                        return;
+                        // Triangulate a copy, the upstream mesh stays as it is
+                        trimesh = trimesh.DuplicateMesh();
+                        if (!trimesh.Faces.ConvertQuadsToTriangles())
+                        {
+                            AddRuntimeMessage(GH_RuntimeMessageLevel.Error, $"Mesh triangulation failed.");
+                            return;
+                        }
                     }
                     materialGeometry.Add(new GH_SceneGeometry(trimesh, lambertianMaterial));
                     continue;
